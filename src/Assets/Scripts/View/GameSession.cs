@@ -133,7 +133,7 @@ namespace FluxWar.View {
 
         /// Hands this team's play over to the built in AI; everything else
         /// keeps being played as usual.
-        public void Autoplay(Difficulty d = Difficulty.Normal) {
+        public void Autoplay(Difficulty d = Difficulty.Medium) {
             ais.Add(new AI(Game, LocalTeam, d));
             // The replay can only show the team as played by the AI from the
             // start. Once the match is in progress, or when it is online, the

@@ -15,7 +15,7 @@ namespace FluxWar.View
             public string Faction = RandomFaction;
             public int Team;
             public bool Ai;
-            public Difficulty Level = Difficulty.Normal;
+            public Difficulty Level = Difficulty.Medium;
             public int Peer = -1;              // host only
         }
 
