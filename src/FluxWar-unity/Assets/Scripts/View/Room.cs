@@ -109,7 +109,7 @@ namespace FluxWar.View
                 Map = new MapSpec
                 {
                     Layout = (MapLayout)Math.Min(r.ReadByte(), MapSpec.Layouts.Length - 1),
-                    Richness = (Richness)Math.Min(r.ReadByte(), 2),
+                    Richness = (Richness)Math.Min((int)r.ReadByte(), 2),
                 }
             };
             var n = r.ReadInt32();
