@@ -198,7 +198,7 @@ namespace FluxWar.View
             controls.ToggleHelp = ToggleHelp;
             rts.PointerOverUi = PointerOverUi;
             SetMuted(muted);
-            lineMat = Mats.Soft(Color.white, null, unlit: true);
+            lineMat = Mats.Soft(Color.white, null, onTop: true);
             UnityEngine.Rendering.RenderPipelineManager.endCameraRendering += DrawLines;
         }
 
@@ -1004,7 +1004,7 @@ namespace FluxWar.View
                     Line3(west, north); Line3(north, east); Line3(east, south); Line3(south, west);
                 }
             }
-            if (controls.Area != null) Circle(controls.Area.Value.pos + Vector3.up * 0.3f, controls.Area.Value.r, Mats.Hex(0xFFC93A, 1f));
+            if (controls.Area != null) Circle(controls.Area.Value.center + Vector3.up * 0.3f, controls.Area.Value.r, Mats.Hex(0xFFC93A, 1f));
 
             float dt = Time.unscaledDeltaTime;
             for (int i = teamPings.Count - 1; i >= 0; i--)

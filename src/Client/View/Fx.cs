@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using FluxWar.Sim;
 using UnityEngine;
 using UnityEngine.Rendering;
+using EventType = FluxWar.Sim.EventType;
 
 namespace FluxWar.View
 {

@@ -201,7 +201,7 @@ namespace FluxWar.View
             if (key == updateKey) return;
             updateKey = key;
             updateRow.Clear();
-            if (up.Current == Updater.State.NotInstalled) return;
+            if (up.Current == Updater.State.Off) return;
             var text = up.Current == Updater.State.Downloading && up.Progress < 1
                 ? $"{up.Status} {Mathf.RoundToInt(up.Progress * 100)}%"
                 : up.Status;

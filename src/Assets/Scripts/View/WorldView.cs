@@ -149,7 +149,7 @@ namespace FluxWar.View
         /// derivation — no scene, no lights — so it runs cheaply at low resolution on demand.</summary>
         public static Texture2D Preview(MapSpec spec, int players = 2, int res = 128)
         {
-            var t = new Terrain(1, spec, players);
+            var t = new FluxWar.Sim.Terrain(1, spec, players);
             var pal = Palette.For(spec.Layout);
             var tex = new Texture2D(res, res, TextureFormat.RGBA32, false) { filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp };
             var px = new Color32[res * res];

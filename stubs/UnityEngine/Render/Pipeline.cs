@@ -1,0 +1,50 @@
+// Stand-in for UnityEngine.Rendering and UnityEngine.Rendering.Universal, written from the View's calls.
+// No pipeline renders anything; the player loop raises endCameraRendering for each enabled camera.
+using System;
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
+    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+
+    public struct ScriptableRenderContext { }
+
+    public abstract class RenderPipelineAsset : ScriptableObject { }
+
+    public static class GraphicsSettings
+    {
+        /// <summary>Null: the stand-in has no pipeline asset.</summary>
+        public static RenderPipelineAsset currentRenderPipeline => null;
+    }
+
+    public abstract class RenderPipeline
+    {
+        public class StandardRequest
+        {
+            public RenderTexture destination;
+        }
+
+        /// <summary>False: callers fall back to Camera.Render.</summary>
+        public static bool SupportsRenderRequest<TRequest>(Camera camera, TRequest data) => false;
+
+        public static void SubmitRenderRequest<TRequest>(Camera camera, TRequest data) { }
+    }
+
+    public static class RenderPipelineManager
+    {
+        public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
+
+        /// <summary>Called by the player loop once a frame for each enabled camera.</summary>
+        internal static void Raise(Camera camera) => endCameraRendering?.Invoke(default, camera);
+    }
+}
+
+namespace UnityEngine.Rendering.Universal
+{
+    public class UniversalRenderPipelineAsset : RenderPipelineAsset
+    {
+        public float shadowDistance { get; set; } = 50;
+        public int shadowCascadeCount { get; set; } = 1;
+    }
+}
