@@ -19,6 +19,7 @@ namespace FluxWar.Sim
         readonly Def ext, gen, fac, tower, builder, store, adv, advBuilder, air, aa, nano;
         readonly bool[] reach;   // cells our base's land units can walk to
         readonly List<int> attacking = new List<int>();
+        readonly int[] tries;   // extractors ordered per deposit
         ulong rng;
         bool enemyFlies;
 
@@ -27,7 +28,10 @@ namespace FluxWar.Sim
         readonly List<(Def d, Fix x, Fix z)> planned = new List<(Def, Fix, Fix)>();
         FVec3 home, gather;
         Entity threat, foeCommander;
-        int foe, builds, launched;
+        int foe, builds, launched, need, planes;
+        /// Where orders go; null sends them straight into the game. An AI on one peer of an
+        /// online game hands them to the lockstep, like a person's.
+        public System.Action<Command> Submit;
 
         public AI(Game game, int team, Difficulty level)
         {
@@ -35,12 +39,13 @@ namespace FluxWar.Sim
             this.team = team;
             this.level = level;
             int l = (int)level;
-            every = new[] { 60, 30, 15 }[l] ;
+            every = new[] { 60, 30, 15 }[l];
             wave = new[] { 5, 8, 12 }[l];
             maxExtractors = new[] { 3, 8, 99 }[l];
             maxBuilders = new[] { 1, 2, 4 }[l];
             maxFactories = new[] { 1, 2, 3 }[l];
             maxTowers = new[] { 0, 1, 2 }[l];
+            need = wave;
             techAt = new[] { int.MaxValue, 8 * 60 * Game.Hz, 5 * 60 * Game.Hz }[l];
             rng = (game.Start.Seed ^ (ulong)(team + 1) * 0x9E3779B97F4A7C15UL) | 1;
             var cmd = game.Commanders[team].Def;
@@ -57,6 +62,7 @@ namespace FluxWar.Sim
             nano = Pick(advBuilder?.BuildOptions, d => d.Role == Role.NanoTower);
             home = game.Terrain.Bases[team];
             reach = Flood(game.Terrain, home);
+            tries = new int[game.Terrain.Deposits.Count];
         }
 
         static Def Pick(string[] ids, Func<Def, bool> f)
@@ -124,7 +130,7 @@ namespace FluxWar.Sim
             if (units.Count == 0) return;
             var ids = new int[units.Count];
             for (int i = 0; i < ids.Length; i++) ids[i] = units[i].Id;
-            game.Submit(new Command { Type = type, Team = team, Units = ids, X = x, Z = z, Target = target, DefId = def, Count = 1 });
+            (Submit ?? game.Submit)(new Command { Type = type, Team = team, Units = ids, X = x, Z = z, Target = target, DefId = def, Count = 1 });
         }
 
         void Give(CommandType type, Entity u, Fix x, Fix z, int target = 0, string def = null)
@@ -146,6 +152,7 @@ namespace FluxWar.Sim
         {
             mine.Clear(); builders.Clear(); army.Clear(); planned.Clear();
             threat = null;
+            planes = 0;
             foe = -1;
             Fix best = 0;
             for (int s = 0; s < game.Players; s++)
@@ -158,7 +165,7 @@ namespace FluxWar.Sim
             foeCommander = game.Commanders[foe];
             var to = game.Terrain.Bases[foe] - home;
             gather = home + to * (18 / Fix.Max(to.FlatDist(default), 1));
-            Fix near = 50;
+            Fix near = 40;
             foes.Clear();
             foreach (var e in game.Entities)
             {
@@ -172,7 +179,7 @@ namespace FluxWar.Sim
                 }
                 else if (!game.Allied(e.Team, team) && e.VisibleTo[team])
                 {
-                    if (e.Def.Class == UnitClass.Plane) enemyFlies = true;
+                    if (e.Def.Class == UnitClass.Plane) { enemyFlies = true; planes++; }
                     var d = e.Pos.FlatDist(home);
                     if (d < near) { near = d; threat = e; }
                     if (e.IsUnit && e.Def.Weapon != null) foes.Add(e);
@@ -186,14 +193,10 @@ namespace FluxWar.Sim
                 foreach (var q in e.Queue) if (q == builder.Id) builds--;
                 if (e.Producing != null && e.Producing.DefId == builder.Id) builds--;
             }
-            // Whatever shoots at our commander is the threat; then raiders at a structure near home.
+            // Whatever shoots at our commander is the threat, before anything else near home.
             var me = game.Commanders[team];
             foreach (var f in foes)
                 if (f.Pos.FlatDist(me.Pos) < 25) { threat = f; break; }
-            if (threat == null)
-                foreach (var f in foes)
-                    foreach (var e in mine)
-                        if (!e.IsUnit && Fix.Abs(e.Pos.X - f.Pos.X) < 25 && Fix.Abs(e.Pos.Z - f.Pos.Z) < 25 && e.Pos.FlatDist(home) < 60) { threat = f; break; }
             attacking.RemoveAll(id => !army.Exists(u => u.Id == id));
         }
 
@@ -236,7 +239,7 @@ namespace FluxWar.Sim
             else if (Array.IndexOf(opts, advBuilder?.Id) >= 0 && Count(advBuilder) < 1 + (int)level / 2) pick = advBuilder;
             else pick = Fighter(f);
             if (pick == null || eco.Ore < pick.Ore / 4) return;
-            game.Submit(new Command { Type = CommandType.Produce, Team = team, Units = new[] { f.Id }, DefId = pick.Id, Count = 1 });
+            (Submit ?? game.Submit)(new Command { Type = CommandType.Produce, Team = team, Units = new[] { f.Id }, DefId = pick.Id, Count = 1 });
         }
 
         /// An armed unit to produce: anti-air while the enemy flies and we lack it, and
@@ -246,7 +249,7 @@ namespace FluxWar.Sim
             var byLand = Reach(game.Terrain.Bases[foe].X, game.Terrain.Bases[foe].Z);
             int antiAir = 0;
             foreach (var u in army) if (u.Def.Weapon.Targets != Targets.Ground) antiAir++;
-            bool wantAir = enemyFlies && antiAir * 3 < army.Count + 3;
+            bool wantAir = antiAir < planes * 2;
             var ok = new List<Def>();
             var fallback = new List<Def>();
             foreach (var id in f.Def.BuildOptions)
@@ -258,14 +261,14 @@ namespace FluxWar.Sim
                 if (wantAir ? hitsAir : hitsGround && gets) ok.Add(d);
                 else if (hitsGround) fallback.Add(d);
             }
-            if (ok.Count > 0) return level == Difficulty.Hard ? Best(ok) : ok[Rand(ok.Count)];
+            if (ok.Count > 0) return level != Difficulty.Easy ? Best(ok) : ok[Rand(ok.Count)];
             // Nothing that reaches the enemy: a few guards for home, no more.
             int guards = 0;
             foreach (var u in army) if (!attacking.Contains(u.Id)) guards++;
             return fallback.Count > 0 && guards < 6 ? fallback[Rand(fallback.Count)] : null;
         }
 
-        /// Hard picks by worth: damage per second times hp per cost, longer reach counting for more.
+        /// Picks by worth (not Easy): damage per second times hp per cost, longer reach counting for more.
         Def Best(List<Def> ok)
         {
             var w = new int[ok.Count];
@@ -325,12 +328,16 @@ namespace FluxWar.Sim
                 if (!b.Def.Hover && (!Reach(p.X, p.Z) || p.FlatDist(home) > 34)) continue;
                 bool hostile = false;
                 for (int s = 0; s < game.Players; s++)
-                    hostile |= !game.Allied(s, team) && !game.Defeated[s] && p.FlatDist(game.Terrain.Bases[s]) < p.FlatDist(home) * 11 / 10;
+                    hostile |= !game.Allied(s, team) && !game.Defeated[s] && p.FlatDist(game.Terrain.Bases[s]) * 4 < p.FlatDist(home) * 5;
+                foreach (var f in foes) hostile |= f.Pos.FlatDist(p) < 35;
+                // A deposit lost again and again is left alone for a while.
+                hostile |= tries[i] > 1 + game.Tick / (5 * 60 * Game.Hz);
                 if (hostile || Planned(p.X, p.Z, 1) || !game.CanPlace(ext.Id, p.X, p.Z)) continue;
                 var d = p.FlatDist(b.Pos);
                 if (best < 0 || d < bd) { best = i; bd = d; }
             }
             if (best < 0) return false;
+            tries[best]++;
             Build(b, ext, deps[best].X, deps[best].Z);
             return true;
         }
@@ -403,24 +410,19 @@ namespace FluxWar.Sim
 
         void Army()
         {
-            var idle = new List<Entity>();
-            // Guards meet what comes near home; farther out only when they outnumber it,
-            // rather than trickling in one by one.
-            int guards = 0, raiders = 0;
-            foreach (var u in army) if (!attacking.Contains(u.Id)) guards++;
-            if (threat != null)
-                foreach (var f in foes) if (f.Pos.FlatDist(threat.Pos) < 20) raiders++;
-            var urgent = threat != null && (threat.Pos.FlatDist(home) < 35 || threat.Pos.FlatDist(game.Commanders[team].Pos) < 25);
-            var threatened = threat != null && (urgent || guards > raiders * (1 + (int)level / 2));
-            foreach (var u in army)
-                if (threatened && !attacking.Contains(u.Id) && !Heading(u, threat.Pos, 10)) idle.Add(u);
-            if (threatened) { Give(CommandType.AttackMove, idle, threat.Pos.X, threat.Pos.Z); idle.Clear(); }
+            // Guards meet what comes near home or at the commander; farther out they would
+            // trickle in one by one against what they can't see, so that is left to the waves.
+            var threatened = threat != null;
+            if (threatened)
+                Give(CommandType.AttackMove, army.FindAll(u => !attacking.Contains(u.Id) && !Heading(u, threat.Pos, 10)), threat.Pos.X, threat.Pos.Z);
             var byLand = Reach(game.Terrain.Bases[foe].X, game.Terrain.Bases[foe].Z);
             var ready = army.FindAll(u => !attacking.Contains(u.Id) && u.Orders.Count == 0 && (byLand || u.Def.Hover || u.Def.Class == UnitClass.Plane));
-            if (!threatened && ready.Count >= wave)
+            if (!threatened && ready.Count >= need)
             {
                 foreach (var u in ready) attacking.Add(u.Id);
                 launched = attacking.Count;
+                // Each wave bigger than the last, so defences that held one fall to the next.
+                need = Math.Min(need + 2, wave * 3);
             }
             // What is left of a beaten wave comes home to join the next one (not on Easy).
             if (level != Difficulty.Easy && attacking.Count > 0 && attacking.Count * 3 < launched)
@@ -446,16 +448,18 @@ namespace FluxWar.Sim
             foreach (var u in army)
             {
                 if (!attacking.Contains(u.Id)) continue;
-                if (level != Difficulty.Easy && foeCommander.VisibleTo[team] && u.Pos.FlatDist(target) < 30)
+                if (level != Difficulty.Easy && foeCommander.VisibleTo[team] && u.Pos.FlatDist(foeCommander.Pos) < 30)
                 {
                     if (u.Orders.Count == 0 || u.Orders[0].Target != foeCommander) focus.Add(u);
                 }
                 else if (!Heading(u, target, 12)) go.Add(u);
             }
+            // A match that drags on: the commander goes with the wave (not on Easy).
+            var me = game.Commanders[team];
+            if (level != Difficulty.Easy && game.Tick > 20 * 60 * Game.Hz && go.Count > 0 && me.Hp > me.MaxHp * 3 / 4 && !Heading(me, target, 12)) go.Add(me);
             Give(CommandType.AttackMove, go, target.X, target.Z);
             Give(CommandType.Attack, focus, 0, 0, foeCommander.Id);
             // A hurt commander falls back home.
-            var me = game.Commanders[team];
             if (level != Difficulty.Easy && me.Hp < me.MaxHp / 2 && me.Pos.FlatDist(home) > 12 && (me.Orders.Count == 0 || me.Orders[0].Type != OrderType.Move))
                 Give(CommandType.Move, me, home.X, home.Z);
         }

@@ -32,7 +32,7 @@ namespace FluxWar.Sim
 
         public void Update()
         {
-            if (game.Winner >= 0 || game.Defeated[team] || game.Tick % 60 != 0) return;
+            if (game.Winner >= 0 || game.Defeated[team] || (game.Tick + team * 11) % 60 != 0) return;
             var units = new List<Entity>();
             var factories = new List<Entity>();
             foreach (var e in game.Entities)
@@ -55,8 +55,9 @@ namespace FluxWar.Sim
                     c.Units = pick.ConvertAll(u => u.Id).ToArray();
                     break;
                 case 2:
-                    if (factories.Count == 0) return;
-                    var f = factories[Rand(factories.Count)];
+                    if (factories.Count + units.Count == 0) return;
+                    // Without a factory the order goes to a unit, which can't produce.
+                    var f = factories.Count > 0 ? factories[Rand(factories.Count)] : units[Rand(units.Count)];
                     c.Type = CommandType.Produce;
                     c.Units = new[] { f.Id };
                     c.DefId = Option(f);
@@ -67,7 +68,7 @@ namespace FluxWar.Sim
                     c.Type = CommandType.Build;
                     c.Units = new[] { b.Id };
                     c.DefId = Option(b);
-                    // Near the unit usually, so some of them get built.
+                    // Half of them near the unit, so some get built.
                     if (Rand(2) == 0) { c.X = Fix.Clamp(b.Pos.X + Rand(41) - 20, -116, 116); c.Z = Fix.Clamp(b.Pos.Z + Rand(41) - 20, -116, 116); }
                     break;
             }
