@@ -73,11 +73,11 @@ namespace UnityEngine.InputSystem
 
         // Changes since the last frame, in order: the UI sees each one.
         readonly List<(int kind, Vector2 at, int button)> pending = new List<(int, Vector2, int)>();
-        Vector2 target;
+        Vector2 target = new Vector2(Screen.width / 2, Screen.height / 2); // a pointer starts mid-screen, not at an edge that pans
         float wheel;
         const int MoveTo = 0, PressOf = 1, ReleaseOf = 2;
 
-        public Vector2Control position { get; } = new Vector2Control();
+        public Vector2Control position { get; } = new Vector2Control { value = new Vector2(Screen.width / 2, Screen.height / 2) };
         public Vector2Control scroll { get; } = new Vector2Control();
         public ButtonControl leftButton { get; } = new ButtonControl();
         public ButtonControl rightButton { get; } = new ButtonControl();

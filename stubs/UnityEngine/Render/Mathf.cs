@@ -70,7 +70,11 @@ namespace UnityEngine
 
     public static class Random
     {
-        static readonly System.Random rng = new System.Random();
+        static System.Random rng = new System.Random();
+
+        // Each run starts afresh; FLUXWAR_RANDOM_SEED makes runs repeat (same map and seed), so input files can point at things.
+        internal static void Reseed() =>
+            rng = int.TryParse(System.Environment.GetEnvironmentVariable("FLUXWAR_RANDOM_SEED"), out var seed) ? new System.Random(seed) : new System.Random();
 
         /// <summary>0..1 inclusive.</summary>
         public static float value => (float)(rng.Next(0x1000001) / (double)0x1000000);

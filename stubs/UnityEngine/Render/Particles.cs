@@ -32,7 +32,22 @@ namespace UnityEngine
 
         public void Play() { }
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { }
-        public void Emit(EmitParams emitParams, int count) { }
+
+        // Nothing is drawn, but the screen dump counts what is alive: each emission lives its startLifetime.
+        readonly System.Collections.Generic.List<(float until, int count)> alive = new System.Collections.Generic.List<(float, int)>();
+
+        public void Emit(EmitParams emitParams, int count) => alive.Add((Time.time + emitParams.startLifetime, count));
+
+        internal int particleCount
+        {
+            get
+            {
+                alive.RemoveAll(p => p.until <= Time.time);
+                int n = 0;
+                foreach (var p in alive) n += p.count;
+                return Mathf.Min(n, maxParticles);
+            }
+        }
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Application, RuntimePlatform, PlayerPrefs, Debug, ScreenCapture and JsonUtility,
+// Stand-in for UnityEngine's Application, RuntimePlatform, PlayerPrefs, Debug and JsonUtility,
 // written from the View's calls. Settings come from environment variables (FLUXWAR_*), with defaults.
 using System;
 using System.Collections.Generic;
@@ -98,17 +98,6 @@ namespace UnityEngine
         public static void LogWarning(object message) => Console.WriteLine(message ?? "Null");
         public static void LogError(object message) => Console.Error.WriteLine(message ?? "Null");
         public static void LogException(Exception e) => Console.Error.WriteLine(e);
-    }
-
-    public static class ScreenCapture
-    {
-        // Nothing is rendered, so for now the "screenshot" is a line of text.
-        public static void CaptureScreenshot(string path)
-        {
-            var dir = Path.GetDirectoryName(Path.GetFullPath(path));
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(path, $"FluxWar screen at {Time.unscaledTime:0.00}s (stand-in: nothing is rendered)\n");
-        }
     }
 
     // Public fields of [Serializable] classes, as Unity's serializer sees them.

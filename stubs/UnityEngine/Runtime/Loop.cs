@@ -84,6 +84,7 @@ namespace UnityEngine
             context = new FrameContext();
             SceneManager.loaded = null;
             PlayerPrefs.Forget();
+            Random.Reseed();
             OnFrameThread(() =>
             {
                 Initialize(scripts, RuntimeInitializeLoadType.BeforeSceneLoad);
