@@ -135,6 +135,7 @@ namespace FluxWar.View {
         /// keeps being played as usual.
         public void Autoplay(Difficulty d = Difficulty.Medium) {
             ais.Add(new AI(Game, LocalTeam, d));
+            if (Networked) ais[ais.Count - 1].Submit = Submit;  // online its orders go through the lockstep, as ours do
             // The replay can only show the team as played by the AI from the
             // start. Once the match is in progress, or when it is online, the
             // timeline cannot be recorded as a consistent whole, so it is dropped.
@@ -215,6 +216,7 @@ namespace FluxWar.View {
                 if (!Lockstep.Ready) { stalled = true; break; }
                 BeforeStep?.Invoke();
                 Lockstep.TryStep();
+                foreach (var a in ais) a.Update();
                 bot?.Update();
                 foreach (var e in Game.Events) OnEvent?.Invoke(e);
                 acc -= StepSeconds;
