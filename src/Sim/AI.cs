@@ -29,9 +29,10 @@ namespace FluxWar.Sim
         FVec3 home, gather;
         Entity threat, foeCommander;
         int foe, builds, launched, need, planes;
+        bool byLand;   // our walkers can reach the foe's base
         /// Where orders go; null sends them straight into the game. An AI on one peer of an
         /// online game hands them to the lockstep, like a person's.
-        public System.Action<Command> Submit;
+        public Action<Command> Submit;
 
         public AI(Game game, int team, Difficulty level)
         {
@@ -61,7 +62,7 @@ namespace FluxWar.Sim
             aa = Pick(advBuilder?.BuildOptions, d => !d.IsUnit && d.Weapon != null && d.Weapon.Targets != Targets.Ground);
             nano = Pick(advBuilder?.BuildOptions, d => d.Role == Role.NanoTower);
             home = game.Terrain.Bases[team];
-            reach = Flood(game.Terrain, home);
+            reach = Flood(game.land, home);
             tries = new int[game.Terrain.Deposits.Count];
         }
 
@@ -73,17 +74,9 @@ namespace FluxWar.Sim
             return null;
         }
 
-        /// The land our walkers can reach, with the movement code's rules for ground cells.
-        static bool[] Flood(Terrain t, FVec3 from)
+        /// The land our walkers can reach: the movement code's ground cells joined to ours.
+        static bool[] Flood(byte[] land, FVec3 from)
         {
-            var open = new bool[N * N];
-            var climb = Fix.Ratio(115, 100);
-            for (int cz = 2; cz < N - 2; cz++)
-                for (int cx = 2; cx < N - 2; cx++)
-                {
-                    Fix x = 2 * cx - 127, z = 2 * cz - 127;
-                    open[cz * N + cx] = !t.IsWater(x, z) && t.SlopeAt(x, z) <= climb;
-                }
             var seen = new bool[N * N];
             var todo = new Queue<int>();
             int s = FogGrid.Cell(from.X, from.Z);
@@ -97,7 +90,7 @@ namespace FluxWar.Sim
                     int nx = cx + (k == 0 ? 1 : k == 1 ? -1 : 0), nz = cz + (k == 2 ? 1 : k == 3 ? -1 : 0);
                     if (nx < 0 || nz < 0 || nx >= N || nz >= N) continue;
                     int n = nz * N + nx;
-                    if (seen[n] || !open[n]) continue;
+                    if (seen[n] || land[n] == 0) continue;
                     seen[n] = true;
                     todo.Enqueue(n);
                 }
@@ -163,6 +156,7 @@ namespace FluxWar.Sim
             }
             if (foe < 0) return;
             foeCommander = game.Commanders[foe];
+            byLand = Reach(game.Terrain.Bases[foe].X, game.Terrain.Bases[foe].Z);
             var to = game.Terrain.Bases[foe] - home;
             gather = home + to * (18 / Fix.Max(to.FlatDist(default), 1));
             Fix near = 40;
@@ -186,13 +180,13 @@ namespace FluxWar.Sim
                 }
             }
             builds = maxBuilders;
-            foreach (var e in mine)
-            {
-                if (builder == null) break;
-                if (e.Def == builder) builds--;
-                foreach (var q in e.Queue) if (q == builder.Id) builds--;
-                if (e.Producing != null && e.Producing.DefId == builder.Id) builds--;
-            }
+            if (builder != null)
+                foreach (var e in mine)
+                {
+                    if (e.Def == builder) builds--;
+                    foreach (var q in e.Queue) if (q == builder.Id) builds--;
+                    if (e.Producing != null && e.Producing.DefId == builder.Id) builds--;
+                }
             // Whatever shoots at our commander is the threat, before anything else near home.
             var me = game.Commanders[team];
             foreach (var f in foes)
@@ -239,14 +233,13 @@ namespace FluxWar.Sim
             else if (Array.IndexOf(opts, advBuilder?.Id) >= 0 && Count(advBuilder) < 1 + (int)level / 2) pick = advBuilder;
             else pick = Fighter(f);
             if (pick == null || eco.Ore < pick.Ore / 4) return;
-            (Submit ?? game.Submit)(new Command { Type = CommandType.Produce, Team = team, Units = new[] { f.Id }, DefId = pick.Id, Count = 1 });
+            Give(CommandType.Produce, f, 0, 0, 0, pick.Id);
         }
 
         /// An armed unit to produce: anti-air while the enemy flies and we lack it, and
         /// only what can get there when the enemy's base is across water.
         Def Fighter(Entity f)
         {
-            var byLand = Reach(game.Terrain.Bases[foe].X, game.Terrain.Bases[foe].Z);
             int antiAir = 0;
             foreach (var u in army) if (u.Def.Weapon.Targets != Targets.Ground) antiAir++;
             bool wantAir = antiAir < planes * 2;
@@ -277,7 +270,7 @@ namespace FluxWar.Sim
             {
                 var d = ok[i];
                 var dps = d.Weapon.Damage / Fix.Max(d.Weapon.Reload, Fix.Ratio(1, 10));
-                var v = dps * d.Hp / Fix.Max(1, d.Ore + d.Charge / 2) * Fix.Max(d.Weapon.Range, 10) / 20;
+                var v = dps * d.Hp / Game.Worth(d) * Fix.Max(d.Weapon.Range, 10) / 20;
                 w[i] = v.FloorToInt() * v.FloorToInt() + 1;
                 sum += w[i];
             }
@@ -294,7 +287,6 @@ namespace FluxWar.Sim
         void Builder(Entity b)
         {
             var eco = game.Eco[team];
-            var byLand = Reach(game.Terrain.Bases[foe].X, game.Terrain.Bases[foe].Z);
             int facs = Count(fac), advs = Count(adv);
             // Tech up early when nothing from the first factory can reach the enemy.
             bool stuck = !byLand && fac != null && !Array.Exists(fac.BuildOptions, id => { var d = Defs.Get(id); return d.Weapon != null && d.Hover; });
@@ -415,7 +407,6 @@ namespace FluxWar.Sim
             var threatened = threat != null;
             if (threatened)
                 Give(CommandType.AttackMove, army.FindAll(u => !attacking.Contains(u.Id) && !Heading(u, threat.Pos, 10)), threat.Pos.X, threat.Pos.Z);
-            var byLand = Reach(game.Terrain.Bases[foe].X, game.Terrain.Bases[foe].Z);
             var ready = army.FindAll(u => !attacking.Contains(u.Id) && u.Orders.Count == 0 && (byLand || u.Def.Hover || u.Def.Class == UnitClass.Plane));
             if (!threatened && ready.Count >= need)
             {

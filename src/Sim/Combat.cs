@@ -9,7 +9,8 @@ namespace FluxWar.Sim
         static readonly Fix ShellSpeed = 2, MissileSpeed = Fix.Ratio(6, 5), LobSpeed = Fix.Ratio(5, 6), LobRise = Fix.Ratio(2, 5);
         static readonly Fix AimTol = Fix.Ratio(3, 10), TurretRate = Fix.Ratio(1, 5), WreckShare = Fix.Half;
         const int Quiet = 150, BombFall = 15, MissileLife = 180;   // ticks
-        readonly List<Entity> seek = new List<Entity>();
+        // Near's list for loops that don't reach Near again (Strike and Kill do, through Hurt).
+        readonly List<Entity> scratch = new List<Entity>();
 
         static bool CanTarget(WeaponDef w, Entity t) =>
             t.Def.Class == UnitClass.Plane ? w.Targets != Targets.Ground : w.Targets != Targets.Air;
@@ -27,7 +28,7 @@ namespace FluxWar.Sim
             var r = e.Def.Weapon.Range;
             Entity best = null;
             Fix bd = 0;
-            foreach (var t in Near(e.Pos.X, e.Pos.Z, r + 6, seek))
+            foreach (var t in Near(e.Pos.X, e.Pos.Z, r + 6, scratch))
             {
                 if (Fix.Abs(t.Pos.X - e.Pos.X) > r + t.Def.Radius || Fix.Abs(t.Pos.Z - e.Pos.Z) > r + t.Def.Radius || !Hostile(e, t)) continue;
                 var d = Fix.Hypot(t.Pos.X - e.Pos.X, t.Pos.Z - e.Pos.Z) - t.Def.Radius;
@@ -196,7 +197,7 @@ namespace FluxWar.Sim
                 Stats[by.Team].DamageDealt += dealt;
                 by.Xp += dealt * Worth(v.Def) / v.MaxHp;
                 // Each rank adds HpPerRank of the base hp, and is announced.
-                while (!by.Dead && by.Rank < Entity.RankAt.Length - 1 && by.Xp >= Worth(by.Def) * Fix.F(Entity.RankAt[by.Rank + 1]))
+                while (!by.Dead && by.Rank < Entity.RankXp.Length - 1 && by.Xp >= Worth(by.Def) * Entity.RankXp[by.Rank + 1])
                 {
                     by.Rank++;
                     var more = Fix.Max(1, by.Def.Hp) * Entity.HpPerRank;
@@ -215,9 +216,12 @@ namespace FluxWar.Sim
             e.Hp = 0;
             e.Beam = null;
             Emit(EventType.Death, e);
-            if (!e.IsUnit) Occupy(e, -1);
             if (e.IsUnit) Stats[e.Team].UnitsLost++;
-            else Stats[e.Team].StructuresLost++;
+            else
+            {
+                Occupy(e, -1);
+                Stats[e.Team].StructuresLost++;
+            }
             if (by != null && !Allied(by.Team, e.Team)) { Stats[by.Team].Destroyed++; by.Kills++; }
             var ore = e.Def.Ore * e.Built * WreckShare;
             if (ore >= 1)
@@ -226,9 +230,8 @@ namespace FluxWar.Sim
                 {
                     Id = nextWreck++, Pos = new FVec3(e.Pos.X, Terrain.HeightAt(e.Pos.X, e.Pos.Z), e.Pos.Z),
                     Heading = e.Heading + Fix.Ratio(Rand(100) - 50, 100), Radius = e.Def.Radius, Ore = ore, MaxOre = ore,
-                    SeenBy = new bool[Players],
+                    SeenBy = (bool[])e.VisibleTo.Clone(),
                 };
-                for (int s = 0; s < Players; s++) w.SeenBy[s] = e.VisibleTo[s];
                 Wrecks.Add(w);
             }
             if (blast && e.Complete && e.Def.BlastDamage > 0)
@@ -276,7 +279,7 @@ namespace FluxWar.Sim
             var d = e.Def;
             if (d.Regen > 0 && e.Hp < e.MaxHp && Tick - e.HurtTick > Quiet) e.Hp = Fix.Min(e.MaxHp, e.Hp + d.Regen / Hz);
             if (d.Role != Role.HealWunder || (Tick + e.Id) % Hz != 0) return;
-            foreach (var v in Near(e.Pos.X, e.Pos.Z, d.BuildRange + 8))
+            foreach (var v in Near(e.Pos.X, e.Pos.Z, d.BuildRange + 8, scratch))
             {
                 if (v == e || !v.Complete || v.Hp >= v.MaxHp || !Allied(v.Team, e.Team)) continue;
                 if (Fix.Hypot(v.Pos.X - e.Pos.X, v.Pos.Z - e.Pos.Z) > d.BuildRange + v.Def.Radius) continue;

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace FluxWar.Sim
@@ -6,9 +7,9 @@ namespace FluxWar.Sim
     public sealed class Entity
     {
         public static readonly string[] RankNames = { "Recruit", "Veteran", "Elite", "Hero" };
-        /// Xp for each rank in multiples of the unit's own worth. Floats for the view; the sim
-        /// converts these exactly representable values once.
-        public static readonly float[] RankAt = { 0f, 1f, 3f, 6f };
+        /// Xp for each rank in multiples of the unit's own worth; the view reads them as floats.
+        internal static readonly int[] RankXp = { 0, 1, 3, 6 };
+        public static readonly float[] RankAt = Array.ConvertAll(RankXp, x => (float)x);
         public static readonly Fix DamagePerRank = Fix.Ratio(15, 100), HpPerRank = Fix.Ratio(15, 100);
 
         public int Id, Team;

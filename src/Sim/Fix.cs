@@ -17,6 +17,7 @@ namespace FluxWar.Sim
         public static readonly Fix Half = new Fix(1L << (Shift - 1));
         public static readonly Fix Pi = new Fix(205887);
         public static readonly Fix TwoPi = new Fix(411775);
+        static readonly Fix HalfPi = new Fix(Pi.Raw / 2);
 
         // Edge conversions: rounded once, so the same input always gives the same value.
         public static Fix F(double v) => new Fix((long)Math.Round(v * (1L << Shift)));
@@ -72,15 +73,14 @@ namespace FluxWar.Sim
             if (r < -Pi.Raw) r += TwoPi.Raw;
             var x = new Fix(r);
             // Fold into [-pi/2, pi/2]: sin(pi - x) = sin(x).
-            var halfPi = new Fix(Pi.Raw / 2);
-            if (x > halfPi) x = Pi - x;
-            else if (x < -halfPi) x = -Pi - x;
+            if (x > HalfPi) x = Pi - x;
+            else if (x < -HalfPi) x = -Pi - x;
             var x2 = x * x;
             // Taylor to x^9: error under 4e-6 on the folded range.
             return x * (One - x2 / 6 * (One - x2 / 20 * (One - x2 / 42 * (One - x2 / 72))));
         }
 
-        public static Fix Cos(Fix a) => Sin(a + new Fix(Pi.Raw / 2));
+        public static Fix Cos(Fix a) => Sin(a + HalfPi);
 
         /// Angle of (y, x) in radians, in (-pi, pi].
         public static Fix Atan2(Fix y, Fix x)
@@ -92,7 +92,7 @@ namespace FluxWar.Sim
             var t = swap ? ax / ay : ay / ax;  // in [0, 1]
             // atan on [0,1]: t * (pi/4 + 0.273 * (1 - t)), error under 0.004 rad.
             var r = t * (new Fix(Pi.Raw / 4) + Ratio(273, 1000) * (One - t));
-            if (swap) r = new Fix(Pi.Raw / 2) - r;
+            if (swap) r = HalfPi - r;
             if (x.Raw < 0) r = Pi - r;
             return y.Raw < 0 ? -r : r;
         }

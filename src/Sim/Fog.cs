@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 
 namespace FluxWar.Sim
 {
@@ -28,20 +29,19 @@ namespace FluxWar.Sim
             foreach (var e in Entities)
             {
                 if (e.Dead) continue;
-                var seat = Array.IndexOf(Alliance, Alliance[e.Team]);
-                Stamp(Fog.Visible[seat], e.Pos, e.Complete ? e.Def.Sight : e.Def.Radius + 2);
-                if (e.Complete && e.Def.RadarRange > 0) Stamp(Fog.Radar[seat], e.Pos, e.Def.RadarRange);
+                Stamp(Fog.Visible[e.Team], e.Pos, e.Complete ? e.Def.Sight : e.Def.Radius + 2);
+                if (e.Complete && e.Def.RadarRange > 0) Stamp(Fog.Radar[e.Team], e.Pos, e.Def.RadarRange);
             }
             for (int s = 0; s < Players; s++)
                 if (Array.IndexOf(Alliance, Alliance[s]) == s)
                 {
-                    byte[] v = Fog.Visible[s], x = Fog.Explored[s];
+                    // Eight cells at a time.
+                    Span<ulong> v = MemoryMarshal.Cast<byte, ulong>(Fog.Visible[s]), x = MemoryMarshal.Cast<byte, ulong>(Fog.Explored[s]);
                     for (int i = 0; i < v.Length; i++) x[i] |= v[i];
                 }
             foreach (var e in Entities) See(e);
             foreach (var w in Wrecks)
             {
-                w.SeenBy = w.SeenBy ?? new bool[Players];
                 var c = FogGrid.Cell(w.Pos.X, w.Pos.Z);
                 for (int s = 0; s < Players; s++) w.SeenBy[s] |= Fog.Visible[s][c] == 1;
             }
@@ -79,7 +79,7 @@ namespace FluxWar.Sim
                 int z = cz + dz;
                 if (z < 0 || z >= N) continue;
                 int a = Math.Max(0, cx - span[dz + R]), b = Math.Min(N - 1, cx + span[dz + R]);
-                for (int x = a; x <= b; x++) grid[z * N + x] = 1;
+                Array.Fill(grid, (byte)1, z * N + a, b - a + 1);
             }
         }
     }

@@ -8,7 +8,8 @@ namespace FluxWar.Sim
     public sealed partial class Game
     {
         public const int Hz = 30;
-        public static readonly Fix StartOre = 500, StartCharge = 500, BaseStorage = 1000;
+        public static readonly Fix StartOre = 500;
+        static readonly Fix StartCharge = 500, BaseStorage = 1000;
         const int FogEvery = 5;
 
         public readonly StartInfo Start;
@@ -90,7 +91,7 @@ namespace FluxWar.Sim
         public static Fix Worth(Def d) => Fix.Max(1, d.Ore + d.Charge / 2);
 
         /// Deterministic 0..n-1 from the game's own generator (part of the checksum).
-        public int Rand(int n)
+        int Rand(int n)
         {
             rng ^= rng >> 12; rng ^= rng << 25; rng ^= rng >> 27;
             return n <= 1 ? 0 : (int)(((rng * 0x2545F4914F6CDD1DUL) >> 33) % (ulong)n);
@@ -154,12 +155,7 @@ namespace FluxWar.Sim
             var r = d.Radius;
             if (Fix.Abs(x) > Edge - r || Fix.Abs(z) > Edge - r) return false;
             if (d.NeedsDeposit && DepositIndexAt(x, z, 1) < 0) return false;
-            var k = r * Fix.Ratio(7, 10);
-            for (int i = 0; i < 5; i++)
-            {
-                Fix px = x + (i == 1 ? k : i == 2 ? -k : 0), pz = z + (i == 3 ? k : i == 4 ? -k : 0);
-                if (Terrain.IsWater(px, pz) || Terrain.SlopeAt(px, pz) > MaxBuildSlope) return false;
-            }
+            if (!Terrain.Flat(x, z, r * Fix.Ratio(7, 10), MaxBuildSlope)) return false;
             foreach (var o in Entities)
             {
                 if (o.Dead || o.IsUnit) continue;
@@ -177,9 +173,8 @@ namespace FluxWar.Sim
             if (commands != null)
                 foreach (var c in commands)
                     if (c != null) Apply(c);
-            var ai = submitted.ToArray();
+            foreach (var c in submitted) Apply(c);
             submitted.Clear();
-            foreach (var c in ai) Apply(c);
             Income();
             ServePaths();
             Bucket();
@@ -204,9 +199,8 @@ namespace FluxWar.Sim
             Bucket();
             Separate();
             foreach (var e in Entities)
-                if (!e.Dead && e.IsUnit) e.Vel = e.Pos - e.Prev;
-            foreach (var e in Entities)
                 if (e.Dead) byId.Remove(e.Id);
+                else if (e.IsUnit) e.Vel = e.Pos - e.Prev;
             Entities.RemoveAll(e => e.Dead);
             Wrecks.RemoveAll(w => w.Dead);
             Projectiles.RemoveAll(p => p.Dead);
@@ -278,7 +272,7 @@ namespace FluxWar.Sim
                     break;
                 }
                 case CommandType.Stop:
-                    foreach (var e in all) { e.Orders.Clear(); e.Path.Clear(); e.WantPath = e.Partial = false; e.Foe = null; }
+                    foreach (var e in all) { e.Orders.Clear(); Halt(e); e.Foe = null; }
                     break;
                 case CommandType.Rally:
                     foreach (var f in factories) f.Rally = new FVec3(c.X, Terrain.HeightAt(c.X, c.Z), c.Z);
@@ -288,7 +282,7 @@ namespace FluxWar.Sim
                     break;
                 case CommandType.Produce:
                 {
-                    var able = factories.FindAll(f => f.Complete && Array.IndexOf(f.Def.BuildOptions ?? new string[0], c.DefId) >= 0);
+                    var able = factories.FindAll(f => f.Complete && Array.IndexOf(f.Def.BuildOptions, c.DefId) >= 0);
                     if (able.Count == 0 || Find(c.DefId) == null) { Refuse(t, "That can't be produced here"); return; }
                     // Each one goes to the factory with the least work waiting.
                     for (int k = Math.Max(1, Math.Min(c.Count, 50)); k > 0; k--)
@@ -321,7 +315,7 @@ namespace FluxWar.Sim
 
         void Give(Entity e, Order o, bool queue)
         {
-            if (!queue) { e.Orders.Clear(); e.Path.Clear(); e.WantPath = e.Partial = false; e.Stuck = 0; }
+            if (!queue) { e.Orders.Clear(); Halt(e); }
             e.Orders.Add(o);
         }
 
@@ -333,7 +327,7 @@ namespace FluxWar.Sim
             Fix gap = 0;
             foreach (var u in units) gap = Fix.Max(gap, u.Def.Radius * 2 + 1);
             var type = c.Type == CommandType.AttackMove ? OrderType.AttackMove : OrderType.Move;
-            int rows = (units.Count + cols - 1) / Math.Max(cols, 1);
+            int rows = (units.Count + cols - 1) / cols;
             for (int i = 0; i < units.Count; i++)
             {
                 Fix ox = gap * (2 * (i % cols) - (cols - 1)) / 2, oz = gap * (2 * (i / cols) - (rows - 1)) / 2;
@@ -365,6 +359,12 @@ namespace FluxWar.Sim
         void Next(Entity e)
         {
             if (e.Orders.Count > 0) e.Orders.RemoveAt(0);
+            Halt(e);
+        }
+
+        /// Drops the way to the old goal; the next move looks for its own.
+        static void Halt(Entity e)
+        {
             e.Path.Clear();
             e.WantPath = e.Partial = false;
             e.Stuck = 0;
@@ -498,7 +498,7 @@ namespace FluxWar.Sim
         {
             Entity site = null, fac = null, hurt = null;
             var r = n.Def.BuildRange;
-            foreach (var o in Near(n.Pos.X, n.Pos.Z, r + 8))
+            foreach (var o in Near(n.Pos.X, n.Pos.Z, r + 8, scratch))
             {
                 if (o == n || o.Team != n.Team || Fix.Hypot(o.Pos.X - n.Pos.X, o.Pos.Z - n.Pos.Z) > r + o.Def.Radius) continue;
                 if (!o.Complete) site = site ?? o;
@@ -550,15 +550,11 @@ namespace FluxWar.Sim
 
         void Income()
         {
-            var oreMax = new Fix[Players];
-            var chargeMax = new Fix[Players];
+            // Storage holds ore and charge alike.
+            var storage = new Fix[Players];
             foreach (var e in Entities)
-                if (!e.Dead && e.Complete && e.Def.Storage > 0) { oreMax[e.Team] += e.Def.Storage; chargeMax[e.Team] += e.Def.Storage; }
-            for (int s = 0; s < Players; s++)
-            {
-                Eco[s].OreMax = BaseStorage + oreMax[s];
-                Eco[s].ChargeMax = BaseStorage + chargeMax[s];
-            }
+                if (!e.Dead && e.Complete && e.Def.Storage > 0) storage[e.Team] += e.Def.Storage;
+            for (int s = 0; s < Players; s++) Eco[s].OreMax = Eco[s].ChargeMax = BaseStorage + storage[s];
             foreach (var e in Entities)
                 if (!e.Dead && e.Complete && (e.Def.OreIncome > 0 || e.Def.ChargeIncome > 0))
                     Gain(e.Team, e.Def.OreIncome / Hz, e.Def.ChargeIncome / Hz, true);

@@ -9,7 +9,7 @@ namespace FluxWar.Sim
     /// reach everyone before it is needed and nobody stalls on a normal link.
     public sealed class Lockstep
     {
-        public const int TurnTicks = 3;
+        const int TurnTicks = 3;
         const int Delay = 2;
 
         public Action<byte[]> Send;

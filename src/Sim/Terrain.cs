@@ -75,6 +75,17 @@ namespace FluxWar.Sim
 
         public bool IsWater(Fix x, Fix z) => HasWater && HeightAt(x, z) < Water;
 
+        /// Dry and no steeper than maxSlope at (x, z) and k from it along either axis.
+        internal bool Flat(Fix x, Fix z, Fix k, Fix maxSlope)
+        {
+            for (int i = 0; i < 5; i++)
+            {
+                Fix px = x + (i == 1 ? k : i == 2 ? -k : 0), pz = z + (i == 3 ? k : i == 4 ? -k : 0);
+                if (IsWater(px, pz) || SlopeAt(px, pz) > maxSlope) return false;
+            }
+            return true;
+        }
+
         static Fix Sample(Fix[] g, Fix x, Fix z)
         {
             // Grid coordinates in raw fixed point, clamped to the map.
@@ -309,11 +320,7 @@ namespace FluxWar.Sim
                 if (Fix.Hypot(x - b.X, z - b.Z) < 26) return false;
             foreach (var d in Deposits)
                 if (Fix.Hypot(x - d.X, z - d.Z) < 8) return false;
-            for (int k = 0; k < 5; k++)
-            {
-                Fix px = x + (k == 1 ? 3 : k == 2 ? -3 : 0), pz = z + (k == 3 ? 3 : k == 4 ? -3 : 0);
-                if (IsWater(px, pz) || SlopeAt(px, pz) > Fix.Ratio(2, 5)) return false;
-            }
+            if (!Flat(x, z, 3, Fix.Ratio(2, 5))) return false;
             Add(x, z);
             return true;
         }
