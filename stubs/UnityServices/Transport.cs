@@ -17,7 +17,8 @@ namespace Unity.Networking.Transport
     {
         internal IPEndPoint Ip;
 
-        public static NetworkEndpoint AnyIpv4 => new NetworkEndpoint { Ip = new IPEndPoint(IPAddress.Any, 0) };
+        // Only handed to Bind, which listens where the relay allocation says instead.
+        public static NetworkEndpoint AnyIpv4 => default;
     }
 
     public struct NetworkSettings
@@ -96,10 +97,10 @@ namespace Unity.Networking.Transport
 
         public NetworkPipeline CreatePipeline(params Type[] stages) => default;
 
-        // With relay parameters the host's endpoint is the port its allocation reserved.
+        // NetSession always gives relay parameters: the host's endpoint is the port its allocation reserved.
         public int Bind(NetworkEndpoint endpoint)
         {
-            s.Local = s.Settings.Relay.Ip ?? endpoint.Ip;
+            s.Local = s.Settings.Relay.Ip;
             return 0;
         }
 
@@ -225,8 +226,7 @@ namespace Unity.Networking.Transport
         {
             writer = default;
             if (!s.Open.TryGetValue(connection.Id, out var link) || !link.Ready) return -1;
-            int capacity = s.Settings.PayloadCapacity > 0 ? s.Settings.PayloadCapacity : 1400;  // about one packet unfragmented
-            writer = new DataStreamWriter { Buffer = new System.IO.MemoryStream(), Capacity = capacity, Connection = connection.Id };
+            writer = new DataStreamWriter { Buffer = new System.IO.MemoryStream(), Capacity = s.Settings.PayloadCapacity, Connection = connection.Id };
             return 0;
         }
 

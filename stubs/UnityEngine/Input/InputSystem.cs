@@ -36,12 +36,7 @@ namespace UnityEngine.InputSystem.Controls
         }
 
         // Either of two keys (left/right shift…); only isPressed is read of these.
-        internal void Latch(ButtonControl a, ButtonControl b)
-        {
-            isPressed = a.isPressed || b.isPressed;
-            wasPressedThisFrame = a.wasPressedThisFrame || b.wasPressedThisFrame;
-            wasReleasedThisFrame = !isPressed && (a.wasReleasedThisFrame || b.wasReleasedThisFrame);
-        }
+        internal void Latch(ButtonControl a, ButtonControl b) => isPressed = a.isPressed || b.isPressed;
     }
 
     public class KeyControl : ButtonControl
@@ -60,10 +55,9 @@ namespace UnityEngine.InputSystem
     public enum Key
     {
         A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Digit0, Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9,
+        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9,
         LeftArrow, RightArrow, UpArrow, DownArrow,
-        Escape, Space, Equals, Minus, NumpadPlus, NumpadMinus, Slash,
-        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        Escape, Space, Equals, Minus, NumpadPlus, NumpadMinus, Slash, F8,
         LeftShift, RightShift, LeftAlt, RightAlt, LeftCtrl, RightCtrl, LeftCommand, RightCommand,
     }
 

@@ -5,21 +5,14 @@ using System;
 
 namespace UnityEngine
 {
+    // One fixed window size: nothing sets another.
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-
-        /// <summary>The stand-in player sets the window size here (1920×1080 until then).</summary>
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            if (width <= 0 || height <= 0) throw new ArgumentOutOfRangeException(nameof(width), "screen size must be positive");
-            Screen.width = width;
-            Screen.height = height;
-        }
+        public static int width => 1920;
+        public static int height => 1080;
     }
 
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
 
     public class Camera : Behaviour
     {
@@ -108,8 +101,8 @@ namespace UnityEngine
         }
     }
 
-    public enum LightType { Spot = 0, Directional = 1, Point = 2 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+    public enum LightType { Directional = 1, Point = 2 }
+    public enum LightShadows { None = 0, Soft = 2 }
 
     public class Light : Behaviour
     {
@@ -121,7 +114,7 @@ namespace UnityEngine
         public int cullingMask { get; set; } = -1;
     }
 
-    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
+    public enum FogMode { Linear = 1, ExponentialSquared = 3 }
 
     public static class RenderSettings
     {

@@ -1,10 +1,9 @@
 // Stand-in for UnityEngine's Shader, Material, Texture, Texture2D and RenderTexture, written from the View's
 // calls. Shader.Find knows the project's own shaders (by the name on their `Shader "…"` line) and URP's Lit;
-// materials keep their properties; textures keep their pixels. Nothing reaches a GPU.
+// materials keep their properties; textures only their size. Nothing reaches a GPU.
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 
 namespace UnityEngine
@@ -39,7 +38,7 @@ namespace UnityEngine
         }
     }
 
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4 }
+    public enum MaterialGlobalIlluminationFlags { None = 0, EmissiveIsBlack = 4 }
 
     public class Material : Object
     {
@@ -74,9 +73,7 @@ namespace UnityEngine
         public void SetColor(string prop, Color c) => colors[prop] = c;
         public Color GetColor(string prop) => colors.TryGetValue(prop, out var c) ? c : default;
         public void SetFloat(string prop, float f) => floats[prop] = f;
-        public float GetFloat(string prop) => floats.TryGetValue(prop, out var f) ? f : 0;
         public void SetTexture(string prop, Texture t) => textures[prop] = t;
-        public Texture GetTexture(string prop) => textures.TryGetValue(prop, out var t) ? t : null;
 
         public void EnableKeyword(string keyword)
         {
@@ -87,8 +84,8 @@ namespace UnityEngine
     }
 
     public enum TextureFormat { RGBA32 = 4, R8 = 63 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum TextureWrapMode { Clamp = 1 }
+    public enum FilterMode { Bilinear = 1 }
     public enum RenderTextureFormat { ARGB32 = 0 }
 
     public class Texture : Object
@@ -99,70 +96,21 @@ namespace UnityEngine
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
 
+    // Nothing draws or reads a texture here, so its pixels are not kept.
     public sealed class Texture2D : Texture
     {
-        readonly TextureFormat format;
-        readonly Color32[] pixels;
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            if (width <= 0 || height <= 0) throw new ArgumentException("texture size must be positive");
             this.width = width;
             this.height = height;
-            format = textureFormat;
-            pixels = new Color32[width * height];
         }
 
-        /// <summary>Row by row from the bottom-left.</summary>
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
-
-        public void SetPixels32(Color32[] colors)
-        {
-            Check(colors.Length);
-            Array.Copy(colors, pixels, pixels.Length);
-        }
-
-        public void SetPixels(Color[] colors)
-        {
-            Check(colors.Length);
-            for (int i = 0; i < pixels.Length; i++) pixels[i] = colors[i];
-        }
-
-        /// <summary>Raw bytes in the texture's format (R8: one byte a pixel, kept in red).</summary>
-        public void SetPixelData<T>(T[] data, int mipLevel) where T : struct
-        {
-            var bytes = MemoryMarshal.AsBytes(data.AsSpan());
-            if (format == TextureFormat.R8)
-            {
-                Check(bytes.Length);
-                for (int i = 0; i < pixels.Length; i++) pixels[i] = new Color32(bytes[i], 0, 0, 255);
-            }
-            else
-            {
-                Check(bytes.Length / 4);
-                MemoryMarshal.Cast<byte, Color32>(bytes).Slice(0, pixels.Length).CopyTo(pixels);
-            }
-        }
-
-        void Check(int count)
-        {
-            if (count < pixels.Length) throw new ArgumentException($"{count} pixels given for a {width}×{height} texture");
-        }
-
-        /// <summary>Uploads to the GPU in Unity; the pixels here are already where they are read.</summary>
+        public void SetPixels32(Color32[] colors) { }
+        public void SetPixels(Color[] colors) { }
+        public void SetPixelData<T>(T[] data, int mipLevel) where T : struct { }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
-
-        /// <summary>Copies from RenderTexture.active: nothing draws into it, so the area reads as cleared (transparent black).</summary>
-        public void ReadPixels(Rect source, int destX, int destY)
-        {
-            for (int y = 0; y < (int)source.height; y++)
-                for (int x = 0; x < (int)source.width; x++)
-                {
-                    int px = destX + x, py = destY + y;
-                    if (px >= 0 && py >= 0 && px < width && py < height) pixels[py * width + px] = default;
-                }
-        }
+        public void ReadPixels(Rect source, int destX, int destY) { }
     }
 
     public sealed class RenderTexture : Texture

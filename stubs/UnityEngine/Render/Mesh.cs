@@ -9,9 +9,7 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         Vector3[] verts = new Vector3[0];
-        Vector2[] uvs = new Vector2[0];
         int[] tris = new int[0];
-        Vector3[] normals = new Vector3[0];
         internal Bounds bounds;
         /// <summary>Bumped on every geometry change, so colliders know when to rebuild.</summary>
         internal int version;
@@ -23,11 +21,8 @@ namespace UnityEngine
             set { verts = (Vector3[])value.Clone(); version++; }
         }
 
-        public Vector2[] uv
-        {
-            get => (Vector2[])uvs.Clone();
-            set => uvs = (Vector2[])value.Clone();
-        }
+        /// <summary>Kept as given: UVs only texture what is drawn.</summary>
+        public Vector2[] uv { get; set; }
 
         /// <summary>Setting the triangles recalculates the bounds, as in Unity.</summary>
         public int[] triangles
@@ -59,27 +54,15 @@ namespace UnityEngine
             bounds = b;
         }
 
-        /// <summary>Area-weighted vertex normals.</summary>
-        public void RecalculateNormals()
-        {
-            normals = new Vector3[verts.Length];
-            for (int i = 0; i < tris.Length; i += 3)
-            {
-                int a = tris[i], b = tris[i + 1], c = tris[i + 2];
-                var n = Vector3.Cross(verts[b] - verts[a], verts[c] - verts[a]);
-                normals[a] += n; normals[b] += n; normals[c] += n;
-            }
-            for (int i = 0; i < normals.Length; i++) normals[i] = normals[i].normalized;
-        }
+        /// <summary>Normals only light what is drawn, and nothing is drawn here.</summary>
+        public void RecalculateNormals() { }
 
         /// <summary>Instantiate copies the geometry, not the references.</summary>
         internal override Object Copy()
         {
             var m = (Mesh)base.Copy();
             m.verts = (Vector3[])verts.Clone();
-            m.uvs = (Vector2[])uvs.Clone();
             m.tris = (int[])tris.Clone();
-            m.normals = (Vector3[])normals.Clone();
             return m;
         }
 
@@ -120,7 +103,7 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer { }
 
-    public enum LineTextureMode { Stretch = 0, Tile = 1 }
+    public enum LineTextureMode { Stretch = 0 }
 
     public class LineRenderer : Renderer
     {
@@ -201,7 +184,7 @@ namespace UnityEngine
                     hit = true;
                 }
             }
-            if (hit) hitInfo = new RaycastHit { point = ray.GetPoint(best), distance = best };
+            if (hit) hitInfo = new RaycastHit { point = ray.GetPoint(best) };
             return hit;
         }
 

@@ -3,13 +3,13 @@
 // particle is simulated or drawn.
 namespace UnityEngine
 {
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
-    public enum ParticleSystemCollisionType { Planes = 0, World = 1 }
-    public enum ParticleSystemCollisionMode { Collision3D = 0, Collision2D = 1 }
-    public enum ParticleSystemCollisionQuality { High = 0, Medium = 1, Low = 2 }
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1 }
-    public enum ParticleSystemSortMode { None = 0, Distance = 1 }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0 }
+    public enum ParticleSystemSimulationSpace { World = 1 }
+    public enum ParticleSystemCollisionType { World = 1 }
+    public enum ParticleSystemCollisionMode { Collision3D = 0 }
+    public enum ParticleSystemCollisionQuality { Medium = 1 }
+    public enum ParticleSystemRenderMode { Billboard = 0 }
+    public enum ParticleSystemSortMode { None = 0 }
 
     public class ParticleSystem : Component
     {

@@ -4,9 +4,9 @@ using System;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum CompareFunction { Always = 8 }
+    public enum AmbientMode { Trilight = 1 }
 
     public struct ScriptableRenderContext { }
 

@@ -18,10 +18,7 @@ namespace UnityEngine
         public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
         public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t); }
 
-        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0);
     }
@@ -102,27 +99,6 @@ namespace UnityEngine
             return n > 0 ? new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n) : identity;
         }
 
-        /// <summary>Degrees in [0, 360), the inverse of Euler (Z, then X, then Y).</summary>
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                float m02 = 2 * (x * z + w * y), m22 = 1 - 2 * (x * x + y * y), m12 = 2 * (y * z - w * x);
-                float m10 = 2 * (x * y + w * z), m11 = 1 - 2 * (x * x + z * z);
-                float m00 = 1 - 2 * (y * y + z * z), m20 = 2 * (x * z - w * y);
-                double ex = Math.Asin(Math.Max(-1, Math.Min(1, -m12))), ey, ez;
-                if (Math.Abs(m12) < 0.9999f) { ey = Math.Atan2(m02, m22); ez = Math.Atan2(m10, m11); }
-                else { ey = Math.Atan2(-m20, m00); ez = 0; }
-                return new Vector3(Deg(ex), Deg(ey), Deg(ez));
-            }
-        }
-
-        static float Deg(double rad)
-        {
-            float d = (float)(rad * Mathf.Rad2Deg) % 360;
-            return d < 0 ? d + 360 : d;
-        }
-
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
             a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
             a.w * b.y - a.x * b.z + a.y * b.w + a.z * b.x,
@@ -157,7 +133,6 @@ namespace UnityEngine
 
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
 
-        public Vector3 size => extents * 2;
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
 
@@ -179,7 +154,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point;
-        public float distance;
     }
 
     public struct Plane

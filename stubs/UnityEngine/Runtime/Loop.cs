@@ -11,13 +11,13 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad }
+    public enum RuntimeInitializeLoadType { AfterSceneLoad }
 
+    // AfterSceneLoad is the only time the View asks for: StandIn.Start runs these once the first scene has loaded.
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
-        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) => this.loadType = loadType;
-        public RuntimeInitializeLoadType loadType { get; }
+        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { }
     }
 
     // One clock: frames advance it by a fixed step, scaled and unscaled alike.
@@ -87,9 +87,8 @@ namespace UnityEngine
             Random.Reseed();
             OnFrameThread(() =>
             {
-                Initialize(scripts, RuntimeInitializeLoadType.BeforeSceneLoad);
                 Guard(SceneManager.Loaded);
-                Initialize(scripts, RuntimeInitializeLoadType.AfterSceneLoad);
+                Initialize(scripts);
             });
         }
 
@@ -133,13 +132,13 @@ namespace UnityEngine
             finally { SynchronizationContext.SetSynchronizationContext(previous); }
         }
 
-        static void Initialize(Assembly[] scripts, RuntimeInitializeLoadType when)
+        static void Initialize(Assembly[] scripts)
         {
             const BindingFlags statics = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
             foreach (var a in scripts)
                 foreach (var t in a.GetTypes())
                     foreach (var m in t.GetMethods(statics))
-                        if (m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() is { } at && at.loadType == when)
+                        if (m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() != null)
                             Guard(() => m.Invoke(null, null));
         }
 
@@ -203,7 +202,6 @@ namespace UnityEngine
             {
                 case WaitForSecondsRealtime _: return Time.unscaledTime >= co.until;
                 case AsyncOperation op: return op.isDone;
-                case Coroutine other: return other.done;
                 default: return true;
             }
         }
@@ -229,8 +227,7 @@ namespace UnityEngine
             if (loadScene)
             {
                 loadScene = false;
-                foreach (var go in objects.ToArray())
-                    if (go.transform.parent == null && !go.keep) DestroyNow(go);
+                foreach (var go in SceneManager.GetActiveScene().GetRootGameObjects()) DestroyNow(go);
                 DestroyQueued();
                 Guard(SceneManager.Loaded);
             }

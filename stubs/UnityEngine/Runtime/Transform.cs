@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum Space { World, Self }
+    public enum Space { Self }
 
     public sealed class Transform : Component
     {
@@ -14,16 +14,14 @@ namespace UnityEngine
 
         public Transform parent { get; private set; }
         public Transform root => parent == null ? this : parent.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.Euler(0, 0, 0);
         public Vector3 localScale { get; set; } = Vector3.one;
 
+        // Only ever set by the View.
         public Vector3 localEulerAngles
         {
-            get => localRotation.eulerAngles;
             set => localRotation = Quaternion.Euler(value.x, value.y, value.z);
         }
 
@@ -72,11 +70,7 @@ namespace UnityEngine
             if (dir.magnitude > 0) rotation = Quaternion.LookRotation(dir);
         }
 
-        public void Rotate(float x, float y, float z, Space relativeTo)
-        {
-            var by = Quaternion.Euler(x, y, z);
-            if (relativeTo == Space.Self) localRotation = localRotation * by;
-            else rotation = by * rotation;
-        }
+        // Self is the only space the View rotates in.
+        public void Rotate(float x, float y, float z, Space relativeTo) => localRotation = localRotation * Quaternion.Euler(x, y, z);
     }
 }

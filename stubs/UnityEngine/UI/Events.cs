@@ -18,13 +18,11 @@ namespace UnityEngine.UIElements
 
     public sealed class ChangeEvent<T> : EventBase
     {
-        public T previousValue { get; internal set; }
         public T newValue { get; internal set; }
     }
 
     public abstract class PointerEventBase : EventBase
     {
-        internal Vector2 position;             // panel pixels
         public int button { get; internal set; }        // 0 left, 1 right, 2 middle; -1 for none
         public int pressedButtons { get; internal set; } // bit 0 left, 1 right, 2 middle
         public bool altKey { get; internal set; }
@@ -71,8 +69,8 @@ namespace UnityEngine.UIElements
             }
         }
 
-        static T Make<T>(Vector2 at, int button, int buttons, bool alt, bool shift) where T : PointerEventBase, new()
-            => new T { position = at, button = button, pressedButtons = buttons, altKey = alt, shiftKey = shift };
+        static T Make<T>(int button, int buttons, bool alt, bool shift) where T : PointerEventBase, new()
+            => new T { button = button, pressedButtons = buttons, altKey = alt, shiftKey = shift };
 
         /// The pointer moved to (or stayed at) `at`: enter/leave as the element under it changes, then move.
         internal static void Move(Vector2 at, int buttons, bool alt, bool shift, bool moved)
@@ -80,18 +78,18 @@ namespace UnityEngine.UIElements
             var now = new List<VisualElement>();
             for (var p = Panels.Pick(at); p != null; p = p.parent) now.Add(p);
             foreach (var old in hover.ToArray())
-                if (!now.Contains(old)) Invoke(old, Make<PointerLeaveEvent>(at, -1, buttons, alt, shift), at, null);
+                if (!now.Contains(old)) Invoke(old, Make<PointerLeaveEvent>(-1, buttons, alt, shift), at, null);
             foreach (var el in now)
-                if (!hover.Contains(el)) Invoke(el, Make<PointerEnterEvent>(at, -1, buttons, alt, shift), at, null);
+                if (!hover.Contains(el)) Invoke(el, Make<PointerEnterEvent>(-1, buttons, alt, shift), at, null);
             hover.Clear();
             hover.AddRange(now);
-            if (moved && now.Count > 0) Send(now[0], Make<PointerMoveEvent>(at, -1, buttons, alt, shift), at);
+            if (moved && now.Count > 0) Send(now[0], Make<PointerMoveEvent>(-1, buttons, alt, shift), at);
         }
 
         internal static void Down(Vector2 at, int button, int buttons, bool alt, bool shift)
         {
             var target = Panels.Pick(at);
-            if (target != null) Send(target, Make<PointerDownEvent>(at, button, buttons, alt, shift), at);
+            if (target != null) Send(target, Make<PointerDownEvent>(button, buttons, alt, shift), at);
         }
 
         internal static void Up(Vector2 at, int button)
@@ -114,7 +112,7 @@ namespace UnityEngine.UIElements
             var r = el.worldBound;
             var at = new Vector2(r.x + r.width / 2, r.y + r.height / 2);
             pressed = null;
-            Send(el, Make<PointerDownEvent>(at, 0, 1, alt, shift), at);
+            Send(el, Make<PointerDownEvent>(0, 1, alt, shift), at);
             var b = pressed;
             pressed = null;
             if (b != null && b.enabledInHierarchy && b.panel != null) b.Click();

@@ -10,7 +10,6 @@ namespace UnityEngine.UIElements
     static class Layout
     {
         static int version;
-        static int screenW, screenH;
 
         const float LineHeight = 18, CharWidth = 7;
 
@@ -28,9 +27,8 @@ namespace UnityEngine.UIElements
         internal static void Ensure(VisualElement e)
         {
             while (e.parent != null) e = e.parent;
-            if (screenW != Screen.width || screenH != Screen.height) { screenW = Screen.width; screenH = Screen.height; version++; }
             if (e.laidOut == version) return;
-            Place(e, 0, 0, screenW, screenH);
+            Place(e, 0, 0, Screen.width, Screen.height);
             e.laidOut = version;
         }
 

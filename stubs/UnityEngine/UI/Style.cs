@@ -7,10 +7,10 @@ namespace UnityEngine.UIElements
     public enum StyleKeyword { Undefined, Null, None }
     public enum LengthUnit { Pixel, Percent }
     public enum DisplayStyle { Flex, None }
-    public enum WhiteSpace { Normal, NoWrap }
-    public enum Justify { FlexStart, Center }
-    public enum FlexDirection { Column, Row }
-    public enum Align { Auto, Center }
+    public enum WhiteSpace { Normal }
+    public enum Justify { Center = 1 }
+    public enum FlexDirection { Row = 1 }
+    public enum Align { Center = 1 }
 
     public struct Length
     {
@@ -86,12 +86,11 @@ namespace UnityEngine.UIElements
         StyleLength height { get; set; }
     }
 
-    /// What a resolved element measures: its laid-out size and whether it shows.
+    /// What a resolved element measures: its laid-out size and opacity.
     public interface IResolvedStyle
     {
         float width { get; }
         float height { get; }
-        DisplayStyle display { get; }
         float opacity { get; }
     }
 

@@ -112,7 +112,6 @@ namespace UnityEngine.UIElements
             public Resolved(VisualElement e) { this.e = e; }
             public float width { get { Layout.Ensure(e); return e.w; } }
             public float height { get { Layout.Ensure(e); return e.h; } }
-            public DisplayStyle display => Layout.Hidden(e) ? DisplayStyle.None : DisplayStyle.Flex;
             public float opacity => e.Inline.opacity.keyword == StyleKeyword.Undefined ? e.Inline.opacity.value : 1;
         }
     }
@@ -170,7 +169,7 @@ namespace UnityEngine.UIElements
             {
                 value ??= "";
                 if (value == current) return;
-                var e = new ChangeEvent<string> { previousValue = current, newValue = value };
+                var e = new ChangeEvent<string> { newValue = value };
                 current = value;
                 Layout.Dirty();
                 Events.Send(this, e, default);
