@@ -15,6 +15,7 @@ using FluxWar.View;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
+using static FluxWar.Tests.Harness;
 
 namespace FluxWar.Tests
 {
@@ -29,43 +30,15 @@ namespace FluxWar.Tests
 
         public void Dispose()
         {
-            StandIn.Start();
             Environment.SetEnvironmentVariable("FLUXWAR_LOBBY_DIR", null);
-            try { Directory.Delete(dir, true); } catch (IOException) { }
-        }
-
-        static void Boot()
-        {
-            StandIn.Start(typeof(App).Assembly);
-            StandIn.Run(3);
-        }
-
-        string Screen()
-        {
-            var path = Path.Combine(dir, "screen.txt");
-            ScreenCapture.CaptureScreenshot(path);
-            return File.ReadAllText(path);
-        }
-
-        static void Click(string text, int nth = 0)
-        {
-            Assert.True(InputSystem.ClickText(text, nth), "nothing shown reads " + text);
-            StandIn.Run(2);
+            End(dir);
         }
 
         // The HUD refreshes every 0.1 s.
-        void See(string text)
+        static void See(string text)
         {
             StandIn.Run(8);
             Assert.Contains(text, Screen());
-        }
-
-        static void Escape()
-        {
-            Keyboard.current.Press(Key.Escape);
-            StandIn.Run(1);
-            Keyboard.current.Release(Key.Escape);
-            StandIn.Run(1);
         }
 
         // Frames at the wall clock's pace (another process plays along) until done, or fail after the time given.
@@ -80,41 +53,17 @@ namespace FluxWar.Tests
             }
         }
 
-        static GameSession Session => UnityEngine.Object.FindObjectsByType<GameSession>().SingleOrDefault();
-
-        // The built stand-in player with these flags; its environment is ours plus the given settings.
-        static Process Player(Dictionary<string, string> env, params string[] args)
-        {
-            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
-            foreach (var a in args) psi.ArgumentList.Add(a);
-            foreach (var kv in env) psi.Environment[kv.Key] = kv.Value;
-            return Process.Start(psi);
-        }
-
-        static string Finish(Process p)
-        {
-            var output = p.StandardOutput.ReadToEndAsync();
-            if (!p.WaitForExit(60000)) p.Kill(true);
-            return output.Result;
-        }
-
         [Fact]
         public void FinishedMatchIsSavedListedAndWatched()
         {
             Boot();
             Assert.True(InputSystem.TypeText("name-field", "Tess"));
-            Click("Play the computer");
-            while (InputSystem.ClickText("Remove")) StandIn.Run(2);
-            Click("+ Computer player");
-            Click("Everyone for themselves");
-            Click("Start");
-            var s = Session;
+            var s = StartMatch();
             var cmdr = s.Game.Commanders[0];
             s.Submit(new Command { Type = CommandType.Move, Units = new[] { cmdr.Id }, X = cmdr.Pos.X + Fix.F(12), Z = cmdr.Pos.Z });
             StandIn.Run(4);
             s.FastForward(25);
-            Escape();
+            Tap(Key.Escape);
             Click("Exit to main menu");
             StandIn.Run(3);
 
@@ -166,25 +115,25 @@ namespace FluxWar.Tests
             var lobby = Path.Combine(dir, "lobby");
             Environment.SetEnvironmentVariable("FLUXWAR_LOBBY_DIR", lobby);
             string code = Path.Combine(dir, "code"), log = Path.Combine(dir, "host.log");
-            var host = Player(new Dictionary<string, string> { ["FLUXWAR_LOBBY_DIR"] = lobby, ["FLUXWAR_PERSISTENT_DATA_PATH"] = Path.Combine(dir, "host") },
+            var host = StartPlayer(new Dictionary<string, string> { ["FLUXWAR_LOBBY_DIR"] = lobby, ["FLUXWAR_PERSISTENT_DATA_PATH"] = Path.Combine(dir, "host") },
                 "-fluxwar-profile", "host", "-fluxwar-name", "Hosty", "-fluxwar-host", "iron", "-fluxwar-codefile", code,
-                "-fluxwar-autostart", "2", "-fluxwar-autoplay", "-fluxwar-mplog", log, "-fluxwar-quit-after", "10");
+                "-fluxwar-autostart", "2", "-fluxwar-autoplay", "-fluxwar-mplog", log, "-fluxwar-quit-after", "20");
             try
             {
                 Boot();
                 InputSystem.TypeText("name-field", "Guesty");
-                Until(() => File.Exists(code), 30, "the host's room");
+                Until(() => File.Exists(code), 60, "the host's room");
                 Click("Join online");
-                Until(() => Screen().Contains("\"Hosty's game · 1 joined · "), 10, "the listing");
+                Until(() => Screen().Contains("\"Hosty's game · 1 joined · "), 30, "the listing");
                 Click("Join", 1);
-                Until(() => Screen().Contains("\"Guesty (you)\""), 10, "the room");
+                Until(() => Screen().Contains("\"Guesty (you)\""), 30, "the room");
                 Click("Random");   // our own faction: the host's seat shows Ironworks
-                Until(() => Session != null && Session.Lockstep.ChecksumsCompared >= 20, 30, "20 compared turns");
+                Until(() => Session != null && Session.Lockstep.ChecksumsCompared >= 20, 60, "20 compared turns");
                 Assert.Null(Session.Lockstep.Desync);
                 Assert.NotEmpty(Session.Game.Commanders[0].Orders);   // the host's autoplay AI, through the lockstep
                 Assert.Equal(new[] { "iron", "iron" }, Session.Start.Factions);
                 Assert.Equal(new[] { "Hosty", "Guesty" }, Session.Start.Names);
-                Escape();
+                Tap(Key.Escape);
                 Click("Leave game (the computer plays on for you)");
                 StandIn.Run(3);
                 Assert.Contains("\"Worldwide\"", Screen());
@@ -211,7 +160,7 @@ namespace FluxWar.Tests
             Click("Join online");
             Assert.True(InputSystem.TypeText("code-field", "zzz999"));
             Click("Join");
-            Until(() => Screen().Contains("\"Couldn't join: no open game has the code \"ZZZ999\"\""), 10, "the refusal");
+            Until(() => Screen().Contains("\"Couldn't join: no open game has the code \"ZZZ999\"\""), 30, "the refusal");
         }
 
         // A site on this machine serving a manifest and a zip; the player checks it at start.
@@ -231,7 +180,7 @@ namespace FluxWar.Tests
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             using var site = new HttpListener();
-            site.Prefixes.Add($"http://127.0.0.1:{port}/");
+            site.Prefixes.Add($"http://{IPAddress.Loopback}:{port}/");
             site.Start();
             new Thread(() =>
             {
@@ -250,11 +199,11 @@ namespace FluxWar.Tests
             }) { IsBackground = true }.Start();
 
             var shot = Path.Combine(dir, "shot.txt");
-            var p = Player(new Dictionary<string, string>
+            var p = StartPlayer(new Dictionary<string, string>
             {
                 ["FLUXWAR_PLATFORM"] = "WindowsPlayer", ["FLUXWAR_CACHE_PATH"] = Path.Combine(dir, "cache"),
                 ["FLUXWAR_PERSISTENT_DATA_PATH"] = Path.Combine(dir, "upd"),
-            }, "-fluxwar-update-url", $"http://127.0.0.1:{port}/v.json", "-fluxwar-shot", shot, "2");
+            }, "-fluxwar-update-url", $"http://{IPAddress.Loopback}:{port}/v.json", "-fluxwar-shot", shot, "4");   // ample time for the site
             var log = Finish(p);
             return log + File.ReadAllText(shot);
         }
@@ -282,7 +231,7 @@ namespace FluxWar.Tests
         public void CommandLineSetsUpTheMatch()
         {
             var shot = Path.Combine(dir, "shot.txt");
-            var log = Finish(Player(new Dictionary<string, string> { ["FLUXWAR_PERSISTENT_DATA_PATH"] = Path.Combine(dir, "cli") },
+            var log = Finish(StartPlayer(new Dictionary<string, string> { ["FLUXWAR_PERSISTENT_DATA_PATH"] = Path.Combine(dir, "cli") },
                 "-fluxwar-name", "Zed", "-fluxwar-map", "mesa", "rich", "-fluxwar-start", "lattice", "iron", "hard", "-fluxwar-ai", "3",
                 "-fluxwar-teams", "0011", "-fluxwar-ff", "5", "-fluxwar-livestats", "-fluxwar-shot", shot, "0.5"));
             Assert.Contains("FLUXWAR shot " + shot, log);

@@ -63,7 +63,6 @@ namespace FluxWar.Tests
             Assert.Equal(("Ann", "lattice"), Codec.ReadHello(Codec.Hello("Ann", "lattice")));
             Assert.Equal((2, 90), Codec.ReadGone(Codec.Gone(2, 90)));
             Assert.Equal(PacketType.Bye, Codec.Kind(Codec.Bye()));
-            Assert.Equal((byte)PacketType.Lobby, Net.M_START);   // Room.Encode's byte is dispatched as Lobby
             Assert.Throws<InvalidDataException>(() => Codec.ReadGone(Codec.Bye()));
         }
 

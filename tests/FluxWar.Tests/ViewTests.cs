@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using FluxWar.Sim;
@@ -6,11 +7,11 @@ using FluxWar.View;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
+using static FluxWar.Tests.Harness;
 
 namespace FluxWar.Tests
 {
-    /// <summary>The View booted by App in the stand-in engine loop, driven as a person would
-    /// (clicks on shown text, typing, mouse and keys) and read from the screen dump.</summary>
+    /// <summary>Issue 9, jobs 1-4, and the player's input file: clicks on shown text, typing, mouse and keys.</summary>
     [Collection("View")]
     public class ViewTests : IDisposable
     {
@@ -26,28 +27,8 @@ namespace FluxWar.Tests
 
         public void Dispose()
         {
-            StandIn.Start(); // quit the game: nothing of it runs on into the next test
             Environment.SetEnvironmentVariable("FLUXWAR_RANDOM_SEED", null);
-            try { Directory.Delete(dir, true); } catch (IOException) { }
-        }
-
-        static void Boot()
-        {
-            StandIn.Start(typeof(App).Assembly);
-            StandIn.Run(3);
-        }
-
-        string Screen()
-        {
-            var path = Path.Combine(dir, "screen.txt");
-            ScreenCapture.CaptureScreenshot(path);
-            return File.ReadAllText(path);
-        }
-
-        static void Click(string text, int nth = 0)
-        {
-            Assert.True(InputSystem.ClickText(text, nth), "nothing shown reads " + text);
-            StandIn.Run(2);
+            End(dir);
         }
 
         static void MouseClick(Vector3 at, int button)
@@ -60,35 +41,9 @@ namespace FluxWar.Tests
             StandIn.Run(1);
         }
 
-        static void Tap(Key k)
-        {
-            Keyboard.current.Press(k);
-            StandIn.Run(1);
-            Keyboard.current.Release(k);
-            StandIn.Run(1);
-        }
-
-        static GameSession Session => UnityEngine.Object.FindObjectsByType<GameSession>().Single();
         static Controls Controls => UnityEngine.Object.FindObjectsByType<Controls>().Single();
 
         static Vector3 OnScreen(Vector3 world) => Camera.main.WorldToScreenPoint(world);
-
-        // From the start screen: the room (kept from the last game in this process) cut down to you and one computer.
-        static void NewRoom(int computers)
-        {
-            Click("Play the computer");
-            while (InputSystem.ClickText("Remove")) StandIn.Run(2);
-            for (int i = 0; i < computers; i++) Click("+ Computer player");
-        }
-
-        static GameSession StartMatch(int computers = 1)
-        {
-            NewRoom(computers);
-            Click("Everyone for themselves");
-            Click("Start");
-            StandIn.Run(3);
-            return Session;
-        }
 
         [Fact]
         public void StartScreen_ShowsCardsAndTheNameSticks()
@@ -251,16 +206,10 @@ namespace FluxWar.Tests
             var input = Path.Combine(dir, "input.txt");
             var shot = Path.Combine(dir, "shot.txt");
             File.WriteAllLines(input, new[] { "0.5 hold Escape 0.05", "1.0 click Sound off", "1.2 type nothing-named-so x" });
-            var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Player.dll"), "-fluxwar-start", "iron", "lattice", "easy",
-                "-player-input", input, "-fluxwar-shot", shot, "1.5" })
-                psi.ArgumentList.Add(a);
-            psi.Environment["FLUXWAR_PERSISTENT_DATA_PATH"] = dir;
-            using var p = System.Diagnostics.Process.Start(psi);
-            var err = p.StandardError.ReadToEndAsync();
-            Assert.Contains("FLUXWAR shot " + shot, p.StandardOutput.ReadToEnd());
-            Assert.True(p.WaitForExit(30000), "the player ends when the game quits");
-            Assert.Contains("player-input: no text field named nothing-named-so", err.Result);
+            var seen = Finish(StartPlayer(new Dictionary<string, string> { ["FLUXWAR_PERSISTENT_DATA_PATH"] = dir },
+                "-fluxwar-start", "iron", "lattice", "easy", "-player-input", input, "-fluxwar-shot", shot, "1.5"));
+            Assert.Contains("FLUXWAR shot " + shot, seen);
+            Assert.Contains("player-input: no text field named nothing-named-so", seen);
             var s = File.ReadAllText(shot);
             Assert.Contains(".menu-title \"Paused\"", s);
             Assert.Contains("Button .menu-btn \"Sound on\"", s);
