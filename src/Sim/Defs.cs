@@ -169,7 +169,7 @@ namespace FluxWar.Sim
             // Advanced units
             Add("tender", "Tender", Leg, 800, 170, 110, 70, 3, T(8), T(19), 24, "Z",
                 "Advanced builder strider. Raises advanced structures and defences quickly.",
-                build: L("spire", "halo", "trellis", "lens", "beacon"), power: 8, reach: 10, regen: 4);
+                build: L("spire", "halo", "trellis", "wisp", "beacon"), power: 8, reach: 10, regen: 4);
             Add("glint", "Glint", Leg, 420, 130, 80, 45, 4, T(8), T(29), 26, "X",
                 "Strider whose beam picks aircraft out of the sky.", Beam(AA, 30, 35, 1, 3, T(4)), regen: 3);
             Add("bulwark", "Bulwark", Leg, 2000, 400, 200, 140, T(22), T(15), 3, 24, "B",
@@ -178,9 +178,6 @@ namespace FluxWar.Sim
             Add("skimmer", "Skimmer", Veh, 300, 90, 40, 24, 9, T(8), T(9), 26, "V",
                 "Fast hover craft that fires homing shards. Crosses water.",
                 W(Arc.Missile, Gnd, 20, 30, T(15), 0, T(4), Cyan), hover: true, regen: 2);
-            Add("wisp", "Wisp", Air, 400, 160, 120, 50, 8, 1, 1, 30, "Z",
-                "Floating mote of light that mends allies around it. Unarmed.",
-                role: Role.HealWunder, power: 12, reach: 12, regen: 3);
             Add("shard", "Shard", Air, 280, 110, 90, 40, 14, T(11), T(4), 30, "X",
                 "Fast crystal fighter that hunts aircraft.", W(Arc.Direct, AA, 18, 30, T(8), 0, T(3), Cyan), regen: 2);
             Add("lumen", "Lumen", Air, 800, 280, 220, 100, 8, T(16), T(6), 26, "B",
@@ -191,7 +188,10 @@ namespace FluxWar.Sim
                 "Advanced factory for heavy striders and the tender.",
                 build: L("tender", "glint", "bulwark"), factory: true, power: 3);
             Add("spire", "Spire", S, 2000, 400, 320, 240, 0, T(49), T(83), 24, "Z",
-                "Factory for aircraft.", build: L("wisp", "shard", "lumen"), factory: true, power: 3);
+                "Factory for aircraft.", build: L("shard", "lumen"), factory: true, power: 3);
+            Add("wisp", "Wisp", S, 900, 160, 120, 60, 0, T(15), 2, 24, "C",
+                "Crystal wonder that mends allies around it. Unarmed.",
+                role: Role.HealWunder, power: 12, reach: 16, regen: 3);
             Add("beacon", "Beacon", S, 280, 70, 70, 40, 0, T(11), T(52), 24, "V",
                 "Radar beacon. Enemies in range show up as blips.", role: Role.Radar, radar: 75);
             Add("trellis", "Trellis", S, 550, 120, 90, 60, 0, T(14), T(39), 18, "B",
