@@ -286,7 +286,7 @@ namespace FluxWar.View
             if (kb.rKey.wasPressedThisFrame && !session.ReadOnly &&
                 Own().Exists(f => f.Def.Factory)) { ToggleRepeat(); return; }
             if (kb.slashKey.wasPressedThisFrame && shift) { ToggleHelp(); return; }
-            if (kb.f8Key.wasPressedThisFrame)
+            if (kb.f8Key.wasPressedThisFrame && !session.Networked)
             {
                 world.RevealAll = !world.RevealAll;
                 Toast(world.RevealAll ? "Fog of war off (debug)" : "Fog of war on");
@@ -401,7 +401,7 @@ namespace FluxWar.View
             }
             else if (target != null && target.Team == Me && !target.Complete && builders.Count > 0)
             {
-                Submit(new Command { Type = CommandType.Build, Units = Ids(units), Target = target.Id, Queue = queue });
+                Submit(new Command { Type = CommandType.Build, Units = Ids(builders), Target = target.Id, Queue = queue });
                 Markers.Add((world.RenderPos(target), Mats.Hex(0x7DFF9A), 0.6f));
             }
             else if (wreck != null && builders.Count > 0)

@@ -587,6 +587,9 @@ namespace FluxWar.View
             endscreen.RemoveFromClassList("hidden");
             endTitle.text = "Game over";
             endSub.text = why;
+            outPanel.AddToClassList("hidden");
+            specBar.AddToClassList("hidden");
+            liveStats.AddToClassList("hidden");
             FillStats(endStats);
         }
 

@@ -130,6 +130,8 @@ namespace FluxWar.Tests
                 Click("Random");   // our own faction: the host's seat shows Ironworks
                 Until(() => Session != null && Session.Lockstep.ChecksumsCompared >= 20, 60, "20 compared turns");
                 Assert.Null(Session.Lockstep.Desync);
+                Tap(Key.F8); // the debug reveal would show the others' armies
+                Assert.False(UnityEngine.Object.FindObjectsByType<WorldView>().Single().RevealAll);
                 Assert.NotEmpty(Session.Game.Commanders[0].Orders);   // the host's autoplay AI, through the lockstep
                 Assert.Equal(new[] { "iron", "iron" }, Session.Start.Factions);
                 Assert.Equal(new[] { "Hosty", "Guesty" }, Session.Start.Names);

@@ -11,7 +11,8 @@ using static FluxWar.Tests.Harness;
 
 namespace FluxWar.Tests
 {
-    /// <summary>Issue 9, jobs 1-4, and the player's input file: clicks on shown text, typing, mouse and keys.</summary>
+    /// <summary>Issue 9, jobs 1-4, and the player's input file: clicks on shown text, typing, mouse and keys; issue 13's
+    /// thumbnail framing and the effects' freed meshes and materials.</summary>
     [Collection("View")]
     public class ViewTests : IDisposable
     {
@@ -174,6 +175,48 @@ namespace FluxWar.Tests
             StandIn.Run(3);
             Assert.True(Session.Watching);
             Assert.Contains("\"Pause\"", Screen());
+        }
+
+        [Fact]
+        public void Thumbnail_FramesTheModelAtAbout89Percent()
+        {
+            Thumbnails.Get("brute", 5); // no other test draws it, so the camera stays where it drew this one
+            var cam = UnityEngine.Object.FindObjectsByType<Camera>().Single(c => c.gameObject.name == "ThumbnailCamera");
+            var model = Models.Build("brute", 5).Root;
+            model.transform.position = new Vector3(0, -3000, 0);
+            model.transform.rotation = Quaternion.Euler(0f, 200f, 0f);
+            var parts = model.GetComponentsInChildren<Renderer>();
+            var b = parts[0].bounds;
+            foreach (var r in parts) b.Encapsulate(r.bounds);
+            float most = 0;
+            for (int i = 0; i < 8; i++)
+            {
+                var vp = cam.WorldToViewportPoint(b.center + Vector3.Scale(b.extents, new Vector3((i & 1) * 2 - 1, (i & 2) - 1, (i & 4) / 2 - 1)));
+                most = Mathf.Max(most, Mathf.Abs(vp.x - 0.5f) * 2, Mathf.Abs(vp.y - 0.5f) * 2);
+            }
+            Assert.InRange(most, 0.85f, 0.93f);
+        }
+
+        [Fact]
+        public void Effects_FreeTheirMeshAndMaterialWhenTheyGo()
+        {
+            var session = StartMatch();
+            var fx = UnityEngine.Object.FindObjectsByType<Fx>().Single();
+            var blast = new GameEvent { Type = FluxWar.Sim.EventType.Explosion, Pos = session.Game.Commanders[0].Pos, Size = Fix.F(2) };
+            MeshRenderer Made(string name) => UnityEngine.Object.FindObjectsByType<MeshRenderer>().Last(r => r.gameObject.name == name);
+            fx.Handle(blast);
+            var (first, ring) = (Made("scorch"), Made("shockwave").sharedMaterial);
+            var firstMesh = first.gameObject.GetComponent<MeshFilter>().sharedMesh;
+            for (int i = 0; i < 80; i++) fx.Handle(blast); // the 81st scorch mark pushes out the first
+            var last = Made("scorch");
+            var lastMesh = last.gameObject.GetComponent<MeshFilter>().sharedMesh;
+            StandIn.Run(60);
+            Assert.False(ring, "a shockwave's material outlives it");
+            Assert.False(firstMesh || first.sharedMaterial, "a scorch mark pushed out keeps its mesh or material");
+            Assert.True(lastMesh && last.sharedMaterial);
+            session.Paused = true; // the world need not step while the marks fade
+            StandIn.Run(45 * 60);
+            Assert.False(lastMesh || last.sharedMaterial, "a faded scorch mark keeps its mesh or material");
         }
 
         [Fact]

@@ -356,6 +356,8 @@ namespace FluxWar.View
             decals.Add((go.transform, mat, 0f, 45f));
             if (decals.Count > 80)
             {
+                Object.Destroy(decals[0].root.gameObject.GetComponent<MeshFilter>().sharedMesh);
+                Object.Destroy(decals[0].material);
                 Object.Destroy(decals[0].root.gameObject);
                 decals.RemoveAt(0);
             }
@@ -459,6 +461,8 @@ namespace FluxWar.View
                 d.material.SetColor("_Color", Mats.Hex(0x1a120c, 0.6f * Mathf.Min(1f, (d.life - d.age) / 10f)));
                 if (d.age >= d.life)
                 {
+                    Object.Destroy(d.root.gameObject.GetComponent<MeshFilter>().sharedMesh);
+                    Object.Destroy(d.material);
                     Object.Destroy(d.root.gameObject);
                     decals.RemoveAt(i);
                 }
@@ -476,6 +480,7 @@ namespace FluxWar.View
                 ring.material.SetColor("_Color", c);
                 if (k >= 1f)
                 {
+                    Object.Destroy(ring.material);
                     Object.Destroy(ring.root.gameObject);
                     rings.RemoveAt(i);
                 }

@@ -704,15 +704,18 @@ namespace FluxWar.View
                 {
                     int want = int.Parse(args[autoStart + 1]);
                     while (room != null && room.Seats.FindAll(s => !s.Ai).Count < want) yield return null;
-                    int pre = args.IndexOf("-fluxwar-ai");
-                    for (int k = 0; pre >= 0 && k < int.Parse(args[pre + 1]); k++) room.AddComputer(Difficulty.Medium);
-                    if (args.Contains("-fluxwar-ffa")) room.FreeForAll();
-                    net.PushRoom();
-                    yield return new WaitForSecondsRealtime(3f); // let the joiners see the room
-                    ShowRoom(room);
+                    // The room is null once it is left or its connection closes: then there is nothing to start.
+                    if (room != null)
+                    {
+                        int pre = args.IndexOf("-fluxwar-ai");
+                        for (int k = 0; pre >= 0 && k < int.Parse(args[pre + 1]); k++) room.AddComputer(Difficulty.Medium);
+                        if (args.Contains("-fluxwar-ffa")) room.FreeForAll();
+                        net.PushRoom();
+                        yield return new WaitForSecondsRealtime(3f); // let the joiners see the room
+                    }
+                    if (room != null) ShowRoom(room);
                     yield return new WaitForSecondsRealtime(1f);
-                    room.Map = ChosenMap();
-                    net.StartMatch();
+                    if (room != null) { room.Map = ChosenMap(); net.StartMatch(); }
                 }
             }
             else if (joinArg >= 0)

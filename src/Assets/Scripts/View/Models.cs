@@ -338,7 +338,7 @@ namespace FluxWar.View {
                     var nest = Group(g, 0, 1.4f, 0.2f);
                     Box(nest, 0.15f, 0.15f, 1f, steel, 0.3f, 0.2f, 0.4f).localEulerAngles = Rot(-0.5f, 0, 0);
                     Box(nest, 0.22f, 0.22f, 0.22f, gold, 0.3f, 0.45f, 0.85f);
-                    m.Spinner = nest;
+                    m.Turret = nest;
                     break;
                 }
                 case "flakker": { // legged base with twin launch tubes

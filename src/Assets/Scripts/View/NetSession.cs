@@ -218,6 +218,7 @@ namespace FluxWar.View {
       settings.WithFragmentationStageParameters(payloadCapacity: 65536);
       settings.WithReliableStageParameters(windowSize: 64, maximumResendTime: 200);
       driver = NetworkDriver.Create(settings);
+      driverUp = true;   // from here on Close disposes it, even if binding or listening fails
       pipe = driver.CreatePipeline(typeof(FragmentationPipelineStage), typeof(ReliableSequencedPipelineStage));
       if (driver.Bind(NetworkEndpoint.AnyIpv4) != 0) throw new Exception("couldn't bind the network driver");
       if (host) {
@@ -225,7 +226,6 @@ namespace FluxWar.View {
       } else {
         hostConn = driver.Connect(data.Endpoint);
       }
-      driverUp = true;
     }
 
     void SendTo(NetworkConnection c, byte[] data) {

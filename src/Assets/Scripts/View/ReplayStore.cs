@@ -28,7 +28,7 @@ namespace FluxWar.View {
       try {
         Directory.CreateDirectory(Folder);
         r.SavedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        string path = Path.Combine(Folder, DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + Ext);
+        string path = Path.Combine(Folder, DateTime.UtcNow.ToString("yyyy-MM-dd_HH-mm-ss") + Ext);
         File.WriteAllBytes(path, r.Save());
         Prune();
         return path;

@@ -248,7 +248,7 @@ namespace FluxWar.View
             {
                 sum += data[i] * data[i];
                 if (i >= win) sum -= data[i - win] * data[i - win];
-                if (i >= win - 1 && sum > maxSum) maxSum = sum;
+                if (i >= Mathf.Min(win, data.Length) - 1 && sum > maxSum) maxSum = sum;
             }
             return (float)System.Math.Sqrt(maxSum / Mathf.Min(win, data.Length));
         }

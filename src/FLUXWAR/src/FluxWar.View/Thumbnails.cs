@@ -80,7 +80,7 @@ namespace FluxWar.View
                     Vector3 vp = cam.WorldToViewportPoint(c);
                     protr = Mathf.Max(protr, Mathf.Abs(vp.x - 0.5f) * 2, Mathf.Abs(vp.y - 0.5f) * 2);
                 }
-                if (protr > 0.01f) dist *= protr / 1.12f;
+                if (protr > 0.01f) dist *= protr / 0.89f;
             }
             cam.transform.position = b.center + dir * dist;
             cam.transform.LookAt(b.center);
