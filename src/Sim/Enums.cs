@@ -9,12 +9,11 @@ namespace FluxWar.Sim
 
     public enum Targets { Ground, Air, All }
 
-    // The view names each arc two ways; one value serves both names.
-    public enum Arc { Direct, High, Missile, Bomb, Indirect = High, Homing = Missile, Air = Bomb }
+    public enum Arc { Direct, High, Missile, Bomb }
 
     public enum Difficulty { Easy, Medium, Hard }
 
-    public enum CommandType { Move, AttackMove, Attack, Stop, Build, Reclaim, Rally, Produce, CancelQueue, SetRepeat, Resign, Tribute, Ping, Order = Move }
+    public enum CommandType { Move, AttackMove, Attack, Stop, Build, Reclaim, Rally, Produce, CancelQueue, SetRepeat, Resign, Tribute, Ping }
 
     public enum OrderType { Move, AttackMove, Attack, Build, Reclaim }
 
@@ -22,6 +21,5 @@ namespace FluxWar.Sim
     {
         Fire, BeamFire, Impact, Death, Explosion, Damaged, Reclaim, Repair, Capture,
         Built, Produced, Promoted, Command, Tribute, Ping,
-        Hit = BeamFire, Died = Death, Blast = Explosion,
     }
 }

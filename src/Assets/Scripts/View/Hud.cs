@@ -1231,7 +1231,7 @@ namespace FluxWar.View
                 var units = controls.Own().FindAll(u => u.IsUnit);
                 if (units.Count > 0)
                 {
-                    session.Submit(new Command { Type = CommandType.Order, Units = units.ConvertAll(u => u.Id).ToArray(), X = Fix.F(w.x), Z = Fix.F(w.y), Queue = e.shiftKey });
+                    session.Submit(new Command { Type = CommandType.Move, Units = units.ConvertAll(u => u.Id).ToArray(), X = Fix.F(w.x), Z = Fix.F(w.y), Queue = e.shiftKey });
                     App.Sfx?.Ui("order");
                 }
             }

@@ -311,14 +311,14 @@ namespace FluxWar.View
                     var pl = Place(WorldView.V(ev.Pos), f.Team);
                     if (pl == null) break;
                     var (g, pan) = pl.Value;
-                    if (w.Arc == Arc.Indirect) { if (Allow("arty", 0.08f)) Play("arty", g, pan); }
-                    else if (w.Arc == Arc.Homing) { if (Allow("missile", 0.06f)) Play("missile", g * 0.8f, pan); }
-                    else if (w.Arc == Arc.Air) { if (Allow("bomb", 0.1f)) Play("bomb", g, pan); }
+                    if (w.Arc == Arc.High) { if (Allow("arty", 0.08f)) Play("arty", g, pan); }
+                    else if (w.Arc == Arc.Missile) { if (Allow("missile", 0.06f)) Play("missile", g * 0.8f, pan); }
+                    else if (w.Arc == Arc.Bomb) { if (Allow("bomb", 0.1f)) Play("bomb", g, pan); }
                     else if (w.Size <= Fix.F(0.2)) { if (Allow("light", 0.045f)) Play("light", g * 0.7f, pan); }
                     else { if (Allow("cannon", 0.05f)) Play("cannon", g, pan); }
                     break;
                 }
-                case EventType.Hit:
+                case EventType.BeamFire:
                 {
                     Entity f = ev.Entity;
                     WeaponDef w = f.Def.Weapon;
@@ -339,7 +339,7 @@ namespace FluxWar.View
                     Play(k, pl.Value.gain * Mathf.Min(1f, 0.45f + sz * 0.15f), pl.Value.pan);
                     break;
                 }
-                case EventType.Died:
+                case EventType.Death:
                 {
                     Entity f = ev.Entity;
                     var pl = Place(WorldView.V(f.Pos), -1);
@@ -351,7 +351,7 @@ namespace FluxWar.View
                     Play(k, pl.Value.gain * (0.7f + r * 0.15f), pl.Value.pan);
                     break;
                 }
-                case EventType.Blast:
+                case EventType.Explosion:
                 {
                     var pl = Place(WorldView.V(ev.Pos), -1);
                     if (pl == null || !Allow("blast", 0.15f)) break;
