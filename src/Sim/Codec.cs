@@ -7,13 +7,6 @@ namespace FluxWar.Sim
     /// The first byte of every packet.
     public enum PacketType : byte { Hello = 1, Lobby, Start, Action, Gone, Bye }
 
-    public static class Net
-    {
-        // Room.Encode writes this first and clients dispatch it as a Lobby packet:
-        // despite the name it is the room broadcast, not the match start.
-        public const byte M_START = (byte)PacketType.Lobby;
-    }
-
     /// The wire format between peers; replays share its StartInfo and Command encoding.
     public static class Codec
     {

@@ -84,7 +84,7 @@ namespace FluxWar.View
         {
             using var ms = new MemoryStream();
             using var w = new BinaryWriter(ms);
-            w.Write(Net.M_START);
+            w.Write((byte)PacketType.Lobby);
             w.Write((byte)Map.Layout);
             w.Write((byte)Map.Richness);
             w.Write(Seats.Count);
