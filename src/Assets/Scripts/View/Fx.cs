@@ -160,7 +160,7 @@ namespace FluxWar.View
                     int n = big ? 18 : Mathf.RoundToInt(3 + wd.Damage.ToFloat() / 15f);
                     for (int i = 0; i < n; i++)
                     {
-                        float a = R(0f, (float)System.Math.PI * 2f), s = R(3f, big ? 14 : 8);
+                        float a = R(0f, Mathf.PI * 2f), s = R(3f, big ? 14 : 8);
                         Emit(spark, impact, new Vector3(Mathf.Cos(a) * s, R(1f, 8f), Mathf.Sin(a) * s), R(0.2f, 0.5f), 0.36f, Mats.Hex(wd.Color, 1f));
                     }
                     Emit(flash, impact, Vector3.zero, big ? 0.3f : 0.12f, big ? 8f : 2.4f + wd.Size.ToFloat() * 4f, Color.white);
@@ -203,7 +203,7 @@ namespace FluxWar.View
                         Flash(at + Vector3.up * 4f, 120f, 1.2f);
                         for (int i = 0; i < 60; i++)
                         {
-                            float a = R(0f, (float)System.Math.PI * 2f), sp = R(6f, 18f);
+                            float a = R(0f, Mathf.PI * 2f), sp = R(6f, 18f);
                             Emit(smoke, at + Vector3.up * R(0f, 6f), new Vector3(Mathf.Cos(a) * sp, R(4f, 14f), Mathf.Sin(a) * sp),
                                 R(3f, 6f), R(8f, 14f), Mats.Hex(0x6a5a4c, 0.55f));
                         }
@@ -220,7 +220,7 @@ namespace FluxWar.View
                     int pieces = e.Def.Commander ? 40 : 6 + Mathf.RoundToInt(r * 5f);
                     for (int i = 0; i < pieces; i++)
                     {
-                        float a = R(0f, (float)System.Math.PI * 2f), sp = R(3f, 9f) * (e.Def.Commander ? 2 : 1);
+                        float a = R(0f, Mathf.PI * 2f), sp = R(3f, 9f) * (e.Def.Commander ? 2 : 1);
                         Emit(debris, at, new Vector3(Mathf.Cos(a) * sp, R(6f, 16f), Mathf.Sin(a) * sp), R(1.2f, 2.2f), R(0.5f, 1.2f),
                             Mats.Hex(0x2a2622, 1f));
                     }
@@ -284,7 +284,7 @@ namespace FluxWar.View
             n = Mathf.RoundToInt(4f + size * 3f);
             for (int i = 0; i < n; i++)
             {
-                float a = R(0f, (float)System.Math.PI * 2f), s = R(6f, 14f);
+                float a = R(0f, Mathf.PI * 2f), s = R(6f, 14f);
                 Emit(spark, p, new Vector3(Mathf.Cos(a) * s, R(4f, 12f), Mathf.Sin(a) * s), R(0.3f, 0.7f), 0.36f, Mats.Hex(0xffe0a0, 1f));
             }
             n = Mathf.RoundToInt(2f + size * 2f);
@@ -294,7 +294,7 @@ namespace FluxWar.View
             n = Mathf.RoundToInt(dustAmount * (3f + size * 2f));
             for (int i = 0; i < n; i++)
             {
-                float a = R(0f, (float)System.Math.PI * 2f), s = R(2f, 5f);
+                float a = R(0f, Mathf.PI * 2f), s = R(2f, 5f);
                 Emit(dust, p + Vector3.up * 0.2f, new Vector3(Mathf.Cos(a) * s, R(0.5f, 2f), Mathf.Sin(a) * s), R(0.8f, 1.4f),
                     size * 1.6f, Mats.Hex(0xb08860, 0.5f));
             }
@@ -330,7 +330,7 @@ namespace FluxWar.View
             var verts = new Vector3[19];
             var uv = new Vector2[19];
             var tris = new int[54];
-            float spin = R(0f, (float)System.Math.PI * 2f);
+            float spin = R(0f, Mathf.PI * 2f);
             verts[0] = new Vector3(0f, Game.Terrain.HeightAt(Fix.F(p.x), Fix.F(p.z)).ToFloat() + 0.06f, 0f);
             uv[0] = new Vector2(0.5f, 0.5f);
             for (int i = 0; i < 18; i++)

@@ -7,7 +7,7 @@ namespace FluxWar.View {
     /// Ticks at a fixed 30 Hz with per-frame interpolation, and accumulates
     /// local commands into the tick in progress.
     public sealed class GameSession : MonoBehaviour {
-        const float StepSeconds = 1f / 30;
+        const float StepSeconds = 1f / Game.Hz;
 
         public Game Game { get; private set; }
         public StartInfo Start { get; private set; }
@@ -227,7 +227,7 @@ namespace FluxWar.View {
         }
 
         public void FastForward(float seconds) {
-            var n = Mathf.RoundToInt(seconds * 30);
+            var n = Mathf.RoundToInt(seconds * Game.Hz);
             for (var i = 0; i < n && Game.Winner < 0; i++) {
                 if (Watching) { Playback.Step(); continue; }
                 Recorder?.Record(Game.Tick, pending);

@@ -316,7 +316,7 @@ namespace FluxWar.View
         private void UpdateReplayBar()
         {
             var pl = session.Playback;
-            int sec = Game.Tick / 30, total = pl.Replay.Ticks / 30;
+            int sec = Game.Tick / Game.Hz, total = pl.Replay.Ticks / Game.Hz;
             replayTime.text = $"{sec / 60}:{sec % 60:00} / {total / 60}:{total % 60:00}";
             replayFill.style.width = Length.Percent(Mathf.Clamp01((float)Game.Tick / Mathf.Max(1, pl.Replay.Ticks)) * 100);
             replayPause.text = session.Paused ? "Play" : "Pause";
@@ -598,7 +598,7 @@ namespace FluxWar.View
         private void FillStats(VisualElement endStats)
         {
             endStats.Clear();
-            int sec = Game.Tick / 30;
+            int sec = Game.Tick / Game.Hz;
             UiRoot.Text(endStats, (Game.Winner >= 0 ? "Game length " : "So far: ") + $"{sec / 60}:{sec % 60:00}", "muted").style.marginBottom = 6;
             string[] head = { "", "Units made", "Buildings", "Destroyed", "Lost", "Ore mined", "Ore spent", "Charge made", "Charge spent", "Damage" };
             var h = UiRoot.Add(endStats, new VisualElement(), classes: new[] { "stats-row", "stats-head" });

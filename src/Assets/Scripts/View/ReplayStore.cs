@@ -73,7 +73,7 @@ namespace FluxWar.View {
       }
       var sides = new List<string>();
       foreach (var kv in by) sides.Add(string.Join(" + ", kv.Value));
-      int secs = r.Ticks / 30;
+      int secs = r.Ticks / Game.Hz;
       string verdict = r.Winner < 0 ? "unfinished"
         : r.Winner == s.AllianceOf(r.PlayerTeam) ? "Victory" : "Defeat";
       return $"{string.Join(" vs ", sides)} · {MapSpec.Name(s.Map.Layout)} · {secs / 60}:{secs % 60:00} · {verdict}";

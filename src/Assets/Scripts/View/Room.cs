@@ -109,7 +109,7 @@ namespace FluxWar.View
                 Map = new MapSpec
                 {
                     Layout = (MapLayout)Math.Min(r.ReadByte(), MapSpec.Layouts.Length - 1),
-                    Richness = (Richness)Math.Min((int)r.ReadByte(), 2),
+                    Richness = (Richness)Math.Min((int)r.ReadByte(), (int)Richness.Rich),
                 }
             };
             var n = r.ReadInt32();

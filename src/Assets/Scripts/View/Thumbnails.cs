@@ -34,7 +34,7 @@ namespace FluxWar.View
             Object.DontDestroyOnLoad(go);
             cam = go.AddComponent<Camera>();
             cam.enabled = false;                        // rendered manually via a request / SubmitRenderRequest
-            cam.cullingMask = -2147483648;              // layer 31 only — the world set can never leak in
+            cam.cullingMask = 1 << Layer;                // layer 31 only — the world set can never leak in
             cam.clearFlags = CameraClearFlags.SolidColor;
             cam.backgroundColor = new Color(0, 0, 0, 0);
             cam.fieldOfView = 26;
@@ -44,7 +44,7 @@ namespace FluxWar.View
             lgo.transform.SetParent(go.transform, false);
             key = lgo.AddComponent<Light>();
             key.type = LightType.Directional; key.intensity = 1.6f;
-            key.color = Mats.Hex(0xfff2e0); key.cullingMask = -2147483648; key.shadows = LightShadows.None;
+            key.color = Mats.Hex(0xfff2e0); key.cullingMask = 1 << Layer; key.shadows = LightShadows.None;
             key.transform.rotation = Quaternion.LookRotation(new Vector3(-0.5f, -1f, 0.7f));
         }
 

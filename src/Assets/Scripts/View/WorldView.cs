@@ -435,7 +435,7 @@ namespace FluxWar.View
                 return;
             }
             float speed = role == Role.Radar ? 3f : (e.Beam.HasValue ? 2.5f : 1.2f);
-            spin.Rotate(0, Time.deltaTime * 57.29578f * speed, 0, Space.Self);
+            spin.Rotate(0, Time.deltaTime * Mathf.Rad2Deg * speed, 0, Space.Self);
         }
 
         void SyncWrecks()
