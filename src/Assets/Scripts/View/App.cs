@@ -428,10 +428,9 @@ namespace FluxWar.View
             var oreButtons = new List<Button>();
             foreach (Richness rich in System.Enum.GetValues(typeof(Richness)))
             {
-                var r = rich;
                 var button = UiRoot.Add<Button>(oreRow,
                     new Button { text = rich == Richness.Sparse ? "Sparse" : rich == Richness.Normal ? "Normal" : "Rich" }, null, "level");
-                button.clicked += () => { OreChoice = r; changed(); foreach (var o in oreButtons) o.EnableInClassList("on", o == button); };
+                button.clicked += () => { OreChoice = rich; changed(); foreach (var o in oreButtons) o.EnableInClassList("on", o == button); };
                 oreButtons.Add(button);
             }
             for (int i = 0; i < oreButtons.Count; i++) oreButtons[i].EnableInClassList("on", i == (int)OreChoice);
@@ -474,10 +473,7 @@ namespace FluxWar.View
                 UiRoot.Text(text, ReplayStore.Describe(entry.Replay));
                 UiRoot.Text(text, ReplayStore.When(entry.Replay) + (entry.Replay.Online ? " · online" : ""), "muted");
                 if (entry.Playable)
-                {
-                    var r = entry.Replay;
-                    UiRoot.Add<Button>(row, new Button(() => StartReplay(r)) { text = "Watch" }, null, "level");
-                }
+                    UiRoot.Add<Button>(row, new Button(() => StartReplay(entry.Replay)) { text = "Watch" }, null, "level");
                 else UiRoot.Text(row, "from another version", "warn");
             }
             var bottom = UiRoot.Add<VisualElement>(root, new VisualElement(), null, "online-row");
@@ -546,8 +542,7 @@ namespace FluxWar.View
                 var row = UiRoot.Add<VisualElement>(list, new VisualElement(), null, "online-row");
                 var name = UiRoot.Text(row, $"{g.Name} · {g.Players} joined" + (string.IsNullOrEmpty(g.Map) ? "" : " · " + g.Map));
                 if (!g.Compatible) { UiRoot.Text(row, "different version", "warn"); continue; }
-                var id = g.Id;
-                UiRoot.Add<Button>(row, new Button(() => JoinOnline(id, false)) { text = "Join" }, null, "level");
+                UiRoot.Add<Button>(row, new Button(() => JoinOnline(g.Id, false)) { text = "Join" }, null, "level");
             }
         }
 

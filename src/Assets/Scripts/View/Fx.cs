@@ -155,7 +155,7 @@ namespace FluxWar.View
                     if (!Seen(ev.Pos) && !Seen(ev.To)) break;
                     WeaponDef wd = ev.Entity.Def.Weapon;
                     Vector3 from = WorldView.V(ev.Pos), impact = WorldView.V(ev.To);
-                    bool big = wd.Damage >= (Fix)200;
+                    bool big = wd.Damage >= 200;
                     Beam(from, impact, Mats.Hex(wd.Color, 1f), wd.Size.ToFloat() * 0.9f, big ? 0.4f : 0.14f);
                     int n = big ? 18 : Mathf.RoundToInt(3 + wd.Damage.ToFloat() / 15f);
                     for (int i = 0; i < n; i++)
@@ -423,8 +423,7 @@ namespace FluxWar.View
                 }
                 if (e.IsUnit && !e.Def.Hover)
                 {
-                    Vector3 prev;
-                    bool had = lastPos.TryGetValue(e.Id, out prev);
+                    bool had = lastPos.TryGetValue(e.Id, out var prev);
                     lastPos[e.Id] = pos;
                     if (had && (pos - prev).magnitude > dt * 3f && Random.value < dt * 10f)
                     {

@@ -216,10 +216,9 @@ namespace FluxWar.View
             UiRoot.Text(row, "REPLAY", "replay-tag");
             replayTime = UiRoot.Text(row, "", "replay-time");
             replayPause = UiRoot.Add(row, new Button(() => session.Paused = !session.Paused) { text = "Pause" }, classes: "level");
-            foreach (float r in new[] { 1f, 2f, 4f, 8f, 16f })
+            foreach (float rate in new[] { 1f, 2f, 4f, 8f, 16f })
             {
-                float rate = r;
-                speedButtons.Add((UiRoot.Add(row, new Button(() => session.Speed = rate) { text = $"{r}×" }, classes: "level"), rate));
+                speedButtons.Add((UiRoot.Add(row, new Button(() => session.Speed = rate) { text = $"{rate}×" }, classes: "level"), rate));
             }
             var views = UiRoot.Add(bar, new VisualElement(), classes: "online-row");
             ViewRow(views);
@@ -537,9 +536,8 @@ namespace FluxWar.View
                 UiRoot.Text(row, who, Game.Defeated[t] ? "players-out" : "players-name").pickingMode = PickingMode.Ignore;
                 if (t != You && !session.ReadOnly && Game.Allied(t, You) && !Game.Defeated[t])
                 {
-                    int to = t;
-                    UiRoot.Add(row, new Button(() => Give(to, 200, 0)) { text = "+200 ore", tooltip = "Send 200 ore" }, classes: new[] { "give-btn", "ore" });
-                    UiRoot.Add(row, new Button(() => Give(to, 0, 200)) { text = "+200 charge", tooltip = "Send 200 charge" }, classes: new[] { "give-btn", "charge" });
+                    UiRoot.Add(row, new Button(() => Give(t, 200, 0)) { text = "+200 ore", tooltip = "Send 200 ore" }, classes: new[] { "give-btn", "ore" });
+                    UiRoot.Add(row, new Button(() => Give(t, 0, 200)) { text = "+200 charge", tooltip = "Send 200 charge" }, classes: new[] { "give-btn", "charge" });
                 }
             }
         }

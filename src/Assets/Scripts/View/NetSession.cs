@@ -152,14 +152,12 @@ namespace FluxWar.View {
       try {
         await EnsureSignedIn();
         // Only games that still have a free slot.
-        ILobbyService service = LobbyService.Instance;
         var query = new QueryLobbiesOptions { Count = 25 };
         var filters = new List<QueryFilter>();
         filters.Add(new QueryFilter(QueryFilter.FieldOptions.AvailableSlots, "0", QueryFilter.OpOptions.GT));
         query.Filters = filters;
-        var found = await service.QueryLobbiesAsync(query);
-        foreach (var l in found.Results) {
-          Lobby lob = l;
+        var found = await LobbyService.Instance.QueryLobbiesAsync(query);
+        foreach (var lob in found.Results) {
           list.Add(new Listing {
             Id = lob.Id, Name = lob.Name,
             Faction = Data(lob, "faction"), Map = Data(lob, "map"),

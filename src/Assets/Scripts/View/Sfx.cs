@@ -325,8 +325,8 @@ namespace FluxWar.View
                     var pl = Place(WorldView.V(ev.Pos), f.Team);
                     if (pl == null) break;
                     var (g, pan) = pl.Value;
-                    if (w.Damage >= (Fix)200) { if (Allow("lance", 0.1f)) Play("lance", g, pan); }
-                    else if (w.Damage < (Fix)20) { if (Allow("zap", 0.04f)) Play("zap", g * 0.6f, pan); }
+                    if (w.Damage >= 200) { if (Allow("lance", 0.1f)) Play("lance", g, pan); }
+                    else if (w.Damage < 20) { if (Allow("zap", 0.04f)) Play("zap", g * 0.6f, pan); }
                     else { if (Allow("beam", 0.05f)) Play("beam", g, pan); }
                     break;
                 }

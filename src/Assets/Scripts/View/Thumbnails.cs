@@ -51,8 +51,7 @@ namespace FluxWar.View
         static Texture2D Render(string defId, int team)
         {
             Setup();
-            var rm = Models.Build(defId, team);         // real sim model
-            GameObject go = rm.Root;
+            var go = Models.Build(defId, team).Root;    // real sim model
             go.transform.position = Origin;
             go.transform.rotation = Quaternion.Euler(0f, 200f, 0f);
             Bounds b = new Bounds(Origin, Vector3.zero);

@@ -108,8 +108,7 @@ namespace FluxWar.View
                     tris[ti++] = a; tris[ti++] = c; tris[ti++] = b;
                     tris[ti++] = b; tris[ti++] = c; tris[ti++] = d;
                 }
-            var mesh = new Mesh { name = "terrain", vertices = verts, uv = uvs, triangles = tris };
-            TerrainMesh = mesh;
+            TerrainMesh = new Mesh { name = "terrain", vertices = verts, uv = uvs, triangles = tris };
             TerrainMesh.RecalculateNormals();
             TerrainMesh.RecalculateBounds();
 
@@ -488,7 +487,7 @@ namespace FluxWar.View
 
         /// <summary>World position of a live, on-screen shell (for damage numbers on impact).</summary>
         public Vector3? ShellPosition(int id)
-        { return shells.TryGetValue(id, out var s) && s.t.gameObject.activeSelf ? s.t.position : (Vector3?)null; }
+        { return shells.TryGetValue(id, out var s) && s.t.gameObject.activeSelf ? s.t.position : null; }
 
         void SyncBeams()
         {
