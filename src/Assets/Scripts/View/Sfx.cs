@@ -145,7 +145,7 @@ namespace FluxWar.View
         void Build()
         {
             // WEAPON FIRE — every weapon has its own voice so combat reads by ear
-            Variants("arty", 0.9f, (b, v) => { Tone(b, 0, 0.5f, Wave.Sine, 95 * v, 32, 0.9f); Noise(b, 0, 0.7f, Filter.Low, 900, 120, Master); Tone(b, 0.05f, 0.6f, Wave.Sine, 900 * v, 1600, 0.05f, 0.2f); }); // artillery/MRL: deep boom + crack
+            Variants("arty", 0.9f, (b, v) => { Tone(b, 0, 0.5f, Wave.Sine, 95 * v, 32, 0.9f); Noise(b, 0, 0.7f, Filter.Low, 900, 120, 0.6f); Tone(b, 0.05f, 0.6f, Wave.Sine, 900 * v, 1600, 0.05f, 0.2f); }); // artillery/MRL: deep boom + crack
             Variants("light", 0.12f, (b, v) => { Tone(b, 0, 0.07f, Wave.Square, 1100 * v, 280, 0.12f); Noise(b, 0, 0.05f, Filter.High, 4000, 2000, 0.25f); });                   // smg: light zap
             Variants("cannon", 0.35f, (b, v) => { Tone(b, 0, 0.22f, Wave.Sine, 150 * v, 48, 0.7f); Noise(b, 0, 0.28f, Filter.Low, 2600 * v, 260, 0.55f); });            // mg/cannon: thump + snap
             Variants("missile", 0.6f, (b, v) => { Noise(b, 0, 0.5f, Filter.Band, 900 * v, 3200 * v, 0.45f, 1.2f); Tone(b, 0, 0.12f, Wave.Sine, 180 * v, 70, 0.4f); }); // homing missile: hiss + swoosh
@@ -157,23 +157,23 @@ namespace FluxWar.View
                 One("impact" + size.ToString(CultureInfo.InvariantCulture), dur + 0.05f, (b) =>
                 {
                     Noise(b, 0, dur, Filter.Low, (1400 + size * 300), 90, 0.8f);              // debris roar
-                    if (size >= 1.5f) Tone(b, 0, dur * 0.8f, Wave.Sine, 90, 30, Master);       // shockwave boom for the big shells
+                    if (size >= 1.5f) Tone(b, 0, dur * 0.8f, Wave.Sine, 90, 30, 0.6f);       // shockwave boom for the big shells
                 });
             }
             // UNIT DESTRUCTION — small = brief pop, commander = long spectacular boom
             foreach (float tier in new[] { 1f, 2.2f, 5.5f })
             {
-                float dur = Master + tier * 0.25f;
+                float dur = 0.6f + tier * 0.25f;
                 One("death" + tier.ToString(CultureInfo.InvariantCulture), dur + 0.3f, (b) =>
                 {
-                    Noise(b, 0, dur, Filter.Low, 1800, 60, 0.9f, Master);                     // explosion body
+                    Noise(b, 0, dur, Filter.Low, 1800, 60, 0.9f, 0.6f);                     // explosion body
                     Tone(b, 0, dur * 0.7f, Wave.Sine, 110, 28, 0.8f);                         // sub boom
                     Noise(b, 0.1f, 0.3f, Filter.Band, 2400, 900, 0.25f, 4f);                  // metal shards
                 });
             }
             One("commander", 4.5f, (b) => { Noise(b, 0, 4f, Filter.Low, 2400, 40, 1f, 0.5f); Tone(b, 0, 3.5f, Wave.Sine, 70, 22, 1f); Noise(b, 0.15f, 1.5f, Filter.Band, 3000, 400, 0.4f, 1.5f); });
             // DISCHARGERS — white-gold lance, arc zap, violet beam, heavy emp blast
-            Variants("lance", 1.2f, (b, v) => { Noise(b, 0, 0.12f, Filter.High, 6000, 2500, Master); Tone(b, 0, 0.9f, Wave.Saw, 2400 * v, 180, 0.18f); Tone(b, 0, 0.6f, Wave.Sine, 160, 60, Master); });  // high_energy_laser
+            Variants("lance", 1.2f, (b, v) => { Noise(b, 0, 0.12f, Filter.High, 6000, 2500, 0.6f); Tone(b, 0, 0.9f, Wave.Saw, 2400 * v, 180, 0.18f); Tone(b, 0, 0.6f, Wave.Sine, 160, 60, 0.6f); });  // high_energy_laser
             Variants("zap", 0.1f, (b, v) => { Tone(b, 0, 0.06f, Wave.Saw, 2600 * v, 900, 0.12f); });                                                     // lightning_gun
             Variants("beam", 0.4f, (b, v) => { Tone(b, 0, 0.28f, Wave.Saw, 1500 * v, 220, 0.22f); Tone(b, 0, 0.25f, Wave.Square, 750 * v, 110, 0.08f); Noise(b, 0, 0.15f, Filter.Band, 3000, 1200, 0.25f, 2f); }); // zeta_beam
             One("blast", 2.2f, (b) => { Noise(b, 0, 2f, Filter.Low, 2000, 40, 1f, 0.5f); Tone(b, 0, 1.6f, Wave.Sine, 80, 24, 0.9f); Tone(b, 0, 0.8f, Wave.Sine, 1200, 300, 0.08f); }); // ptokh hv blast
