@@ -81,8 +81,8 @@ namespace FluxWar.View
             }
             else if (start >= 0 && start + 3 < args.Count)
             {
-                var mode = args.IndexOf("-fluxwar-ai");
-                StartGame(args[start + 1], args[start + 2], ParseLevel(args[start + 3]), mode >= 0 ? int.Parse(args[mode + 1]) : 1);
+                var ai = args.IndexOf("-fluxwar-ai");
+                StartGame(args[start + 1], args[start + 2], ParseLevel(args[start + 3]), ai >= 0 ? int.Parse(args[ai + 1]) : 1);
             }
             else ShowStartScreen();
 
@@ -130,10 +130,10 @@ namespace FluxWar.View
             // Shorter shadow range and fewer cascades keep more shadow detail
             // close to the camera.
             if (UnityEngine.Rendering.GraphicsSettings.currentRenderPipeline is
-                UnityEngine.Rendering.Universal.UniversalRenderPipelineAsset alloc)
+                UnityEngine.Rendering.Universal.UniversalRenderPipelineAsset urp)
             {
-                alloc.shadowDistance = 320f;
-                alloc.shadowCascadeCount = 2;
+                urp.shadowDistance = 320f;
+                urp.shadowCascadeCount = 2;
             }
         }
 
@@ -289,17 +289,17 @@ namespace FluxWar.View
                 var who = seat.Ai ? "Computer" : seat.Name + (i == mine ? " (you)" : "");
                 UiRoot.Text(row, who, "seat-name");
 
-                bool mine_ = i == mine;
+                bool isMine = i == mine;
                 // You can change your own faction; the host can also change
                 // the computer players'.
-                bool canPickFaction = host ? (seat.Ai || seat.Peer < 0) : mine_;
+                bool canPickFaction = host ? (seat.Ai || seat.Peer < 0) : isMine;
                 string FactionName() => seat.Faction == "random" || !Defs.Factions.TryGetValue(seat.Faction, out var f) ? "Random" : f.Name;
                 var pick = UiRoot.Add<Button>(row, new Button { text = FactionName() }, null, "level", "seat-faction");
                 pick.SetEnabled(canPickFaction);
                 pick.clicked += () =>
                 {
                     seat.Faction = NextFaction(seat.Faction);
-                    if (mine_) OnlineFaction = seat.Faction;
+                    if (isMine) OnlineFaction = seat.Faction;
                     if (!host) net.SetFaction(seat.Faction);
                     RoomChanged();
                 };
@@ -644,9 +644,9 @@ namespace FluxWar.View
             {
                 yield return new WaitForSecondsRealtime(2f);
                 t += 2f;
-                var lock_ = session != null ? session.Lockstep : null;
-                var line = lock_ != null
-                    ? $"{t:0}s tick={lock_.Game.Tick} turn={lock_.Turn} checksum={lock_.Game.Checksum():x16} compared={lock_.ChecksumsCompared} desync={(lock_.Desync.HasValue ? lock_.Desync.Value.Item1.ToString() : "none")} entities={lock_.Game.Entities.Count} waiting={session.WaitingFor:0.0} net={net.Current}"
+                var lockstep = session != null ? session.Lockstep : null;
+                var line = lockstep != null
+                    ? $"{t:0}s tick={lockstep.Game.Tick} turn={lockstep.Turn} checksum={lockstep.Game.Checksum():x16} compared={lockstep.ChecksumsCompared} desync={(lockstep.Desync.HasValue ? lockstep.Desync.Value.Item1.ToString() : "none")} entities={lockstep.Game.Entities.Count} waiting={session.WaitingFor:0.0} net={net.Current}"
                     : $"{t:0}s net={net.Current} status={net.Status} code={net.LobbyCode}";
                 lines.Add(line);
                 System.IO.File.WriteAllLines(path, lines);
@@ -684,11 +684,11 @@ namespace FluxWar.View
 
             // When the command line asks, arrange a room and start it, exactly as
             // a person working at the menu would; the game then starts on its own.
-            int hostCode = args.IndexOf("-fluxwar-host");
+            int hostArg = args.IndexOf("-fluxwar-host");
             int joinArg = args.IndexOf("-fluxwar-join-file");
-            if (hostCode >= 0)
+            if (hostArg >= 0)
             {
-                OnlineFaction = args[hostCode + 1];
+                OnlineFaction = args[hostArg + 1];
                 HostOnline();
                 int codeFile = args.IndexOf("-fluxwar-codefile");
                 while (string.IsNullOrEmpty(net.LobbyCode) && net.Current != NetSession.State.Failed) yield return null;
@@ -702,8 +702,8 @@ namespace FluxWar.View
                     // The room is null once it is left or its connection closes: then there is nothing to start.
                     if (room != null)
                     {
-                        int pre = args.IndexOf("-fluxwar-ai");
-                        for (int k = 0; pre >= 0 && k < int.Parse(args[pre + 1]); k++) room.AddComputer(Difficulty.Medium);
+                        int ai = args.IndexOf("-fluxwar-ai");
+                        for (int k = 0; ai >= 0 && k < int.Parse(args[ai + 1]); k++) room.AddComputer(Difficulty.Medium);
                         if (args.Contains("-fluxwar-ffa")) room.FreeForAll();
                         net.PushRoom();
                         yield return new WaitForSecondsRealtime(3f); // let the joiners see the room
@@ -726,8 +726,8 @@ namespace FluxWar.View
             if (screen >= 0 && args[screen + 1] == "room")
             {
                 var r = NewOfflineRoom();
-                int pre = args.IndexOf("-fluxwar-ai");
-                for (int k = 1; pre >= 0 && k < int.Parse(args[pre + 1]); k++) r.AddComputer(Difficulty.Medium);
+                int ai = args.IndexOf("-fluxwar-ai");
+                for (int k = 1; ai >= 0 && k < int.Parse(args[ai + 1]); k++) r.AddComputer(Difficulty.Medium);
                 ShowRoom(r);
             }
             int speed = args.IndexOf("-fluxwar-speed");
@@ -765,8 +765,8 @@ namespace FluxWar.View
                     session.Resign();
                     session.FastForward(0.5f);
                     yield return null;
-                    int o = args.IndexOf("-fluxwar-spectate");
-                    if (o >= 0) hud.Spectate(int.Parse(args[o + 1]));
+                    int spectate = args.IndexOf("-fluxwar-spectate");
+                    if (spectate >= 0) hud.Spectate(int.Parse(args[spectate + 1]));
                 }
                 if (args.Contains("-fluxwar-livestats")) hud.ShowLiveStats();
                 int ping = args.IndexOf("-fluxwar-ping");
@@ -775,7 +775,7 @@ namespace FluxWar.View
                     var ci = CultureInfo.InvariantCulture;
                     controls.Ping(float.Parse(args[ping + 1], ci), float.Parse(args[ping + 2], ci));
                 }
-                var idx = args.IndexOf("-fluxwar-tip");
+                var tip = args.IndexOf("-fluxwar-tip");
                 int sel = args.IndexOf("-fluxwar-select");
                 if (sel >= 0 && args[sel + 1] == "veteran")
                 {
@@ -796,10 +796,10 @@ namespace FluxWar.View
                     Role want = (Role)System.Enum.Parse(typeof(Role), args[sel + 1], true);
                     controls.Select(session.Game.Entities.FindAll(e => e.Team == session.PlayerTeam && e.Def.Role == want), false, true);
                 }
-                if (idx >= 0)
+                if (tip >= 0)
                 {
                     yield return new WaitForSecondsRealtime(0.5f);
-                    hud.ShowTip(Defs.Get(args[idx + 1]));
+                    hud.ShowTip(Defs.Get(args[tip + 1]));
                 }
             }
 

@@ -692,11 +692,11 @@ namespace FluxWar.View
                     UiRoot.Text(info, $"{ClassName(e.Def)} · Range {w.Range} · Damage {w.Damage} · {TargetsText(w).Replace("Hits ", "hits ")}", "muted");
                 else if (e.IsUnit)
                     UiRoot.Text(info, ClassName(e.Def), "muted");
-                var faster = new List<string>();
-                if (e.Def.OreIncome > Fix.Zero) faster.Add($"+{e.Def.OreIncome} ore/s");
-                if (e.Def.ChargeIncome > Fix.Zero) faster.Add($"+{e.Def.ChargeIncome} charge/s");
-                if (e.Def.Storage > Fix.Zero) faster.Add($"+{e.Def.Storage} storage");
-                if (faster.Count > 0) UiRoot.Text(info, string.Join(" · ", faster), "muted");
+                var economy = new List<string>();
+                if (e.Def.OreIncome > Fix.Zero) economy.Add($"+{e.Def.OreIncome} ore/s");
+                if (e.Def.ChargeIncome > Fix.Zero) economy.Add($"+{e.Def.ChargeIncome} charge/s");
+                if (e.Def.Storage > Fix.Zero) economy.Add($"+{e.Def.Storage} storage");
+                if (economy.Count > 0) UiRoot.Text(info, string.Join(" · ", economy), "muted");
                 if (w != null && w.Beam) UiRoot.Text(info, $"Beam · {w.ChargePerShot} charge/shot · needs line of sight", "muted");
                 else if (w != null && w.Arc == Arc.High) UiRoot.Text(info, "Arcing shells fire over terrain", "muted");
                 if (e.Def.Regen > Fix.Zero) UiRoot.Text(info, "Self-repairs out of combat", "muted");
@@ -803,12 +803,12 @@ namespace FluxWar.View
                 else if (w.Arc == Arc.Missile) Line("Homing missiles", "muted");
                 else if (w.Arc == Arc.Bomb) Line("Drops bombs: fly it over the target" + (w.ChargePerShot > Fix.Zero ? $" ({w.ChargePerShot} charge each)" : ""), "muted");
             }
-            var faster = new List<string>();
-            if (d.OreIncome > Fix.Zero) faster.Add($"+{d.OreIncome} ore/s");
-            if (d.ChargeIncome > Fix.Zero) faster.Add($"+{d.ChargeIncome} charge/s");
-            if (d.Storage > Fix.Zero) faster.Add($"+{d.Storage} storage");
-            if (d.BuildPower > Fix.Zero && d.Kind == Kind.Unit) faster.Add($"build power {d.BuildPower}");
-            if (faster.Count > 0) Line(string.Join(" · ", faster), "muted");
+            var economy = new List<string>();
+            if (d.OreIncome > Fix.Zero) economy.Add($"+{d.OreIncome} ore/s");
+            if (d.ChargeIncome > Fix.Zero) economy.Add($"+{d.ChargeIncome} charge/s");
+            if (d.Storage > Fix.Zero) economy.Add($"+{d.Storage} storage");
+            if (d.BuildPower > Fix.Zero && d.Kind == Kind.Unit) economy.Add($"build power {d.BuildPower}");
+            if (economy.Count > 0) Line(string.Join(" · ", economy), "muted");
             if (d.NeedsDeposit) Line("Must be placed on an ore deposit", "muted");
             if (d.Regen > Fix.Zero) Line("Self-repairs out of combat", "muted");
             if (d.BlastDamage > Fix.Zero && !d.Commander) Line($"Explodes when destroyed ({d.BlastDamage} damage within {d.BlastRadius})", "warn");

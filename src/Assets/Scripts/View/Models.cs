@@ -98,11 +98,11 @@ namespace FluxWar.View {
                     // tank tracks
                     Box(g, 0.45f, 0.6f, 2.8f, dark, -1.1f, 0.35f, 0);
                     Box(g, 0.45f, 0.6f, 2.8f, dark, 1.1f, 0.35f, 0);
-                    var hull2 = Group(g, 0, 1.15f, 0);
-                    Cyl(hull2, 0.7f, 0.85f, 0.5f, hull);
-                    Box(hull2, 0.2f, 0.2f, 1.8f, steel, 0, 0.05f, 1.1f);
-                    Box(hull2, 0.3f, 0.12f, 0.3f, emit, 0, 0.3f, -0.2f);
-                    m.Turret = hull2;
+                    var turret = Group(g, 0, 1.15f, 0);
+                    Cyl(turret, 0.7f, 0.85f, 0.5f, hull);
+                    Box(turret, 0.2f, 0.2f, 1.8f, steel, 0, 0.05f, 1.1f);
+                    Box(turret, 0.3f, 0.12f, 0.3f, emit, 0, 0.3f, -0.2f);
+                    m.Turret = turret;
                     break;
                 }
                 case "lobber": {
