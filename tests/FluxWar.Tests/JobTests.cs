@@ -19,8 +19,8 @@ using static FluxWar.Tests.Harness;
 
 namespace FluxWar.Tests
 {
-    /// <summary>Issue 9, jobs 5-8, through App in the stand-in loop (clicks on shown text) or the built player
-    /// run with flags, read from the screen dump.</summary>
+    /// <summary>Replays, online play, the updater and the command line, through App in the stand-in loop (clicks on
+    /// shown text) or the built player run with flags, read from the screen dump.</summary>
     [Collection("View")]
     public class JobTests : IDisposable
     {

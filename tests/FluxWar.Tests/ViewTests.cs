@@ -11,8 +11,8 @@ using static FluxWar.Tests.Harness;
 
 namespace FluxWar.Tests
 {
-    /// <summary>Issue 9, jobs 1-4, and the player's input file: clicks on shown text, typing, mouse and keys; issue 13's
-    /// thumbnail framing and the effects' freed meshes and materials.</summary>
+    /// <summary>The start screen, factions, room and a match, and the player's input file: clicks on shown text, typing,
+    /// mouse and keys; the thumbnail framing and the effects' freed meshes and materials.</summary>
     [Collection("View")]
     public class ViewTests : IDisposable
     {
